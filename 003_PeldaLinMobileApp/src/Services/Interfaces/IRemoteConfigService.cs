@@ -1,0 +1,12 @@
+using System.Threading.Tasks;
+
+namespace PeldaLin.MobileApp.Services.Interfaces
+{
+    public interface IRemoteConfigService
+    {
+        /// <summary>
+        /// True when the server-side config says this app build must be updated.
+        /// </summary>
+        Task<bool> IsUpdateRequired();
+    }
+}
