@@ -70,7 +70,7 @@ namespace PeldaLin.MobileApp.Services
                     // code, as UserGetAsync does for NotModified.
                     if (APIStatusException.IsError((int)response.StatusCode))
                     {
-                        throw new APIStatusException(response.StatusCode);
+                        throw new APIStatusException((APIStatusCodeEnum)response.StatusCode);
                     }
                     response.EnsureSuccessStatusCode();
                 }
@@ -106,7 +106,7 @@ namespace PeldaLin.MobileApp.Services
                     var response = await _httpClient.PostAsync(requestUrl, content);
                     if (APIStatusException.IsError((int)response.StatusCode))
                     {
-                        throw new APIStatusException(response.StatusCode);
+                        throw new APIStatusException((APIStatusCodeEnum)response.StatusCode);
                     }
                     response.EnsureSuccessStatusCode();
                     if (response.Content.Headers.ContentType.MediaType == "application/bson")
@@ -189,7 +189,7 @@ namespace PeldaLin.MobileApp.Services
             {
                 // Sending this feedback clears _listenData through ListenFeedbackAsync, so the
                 // next call moves on to another file.
-                _listenData.Feedback.Response = FeedbackResponseEnum.BadAudioQuality;
+                _listenData.Feedback.Response = FeedbackResponseEnum.Corrupt;
                 await ListenFeedbackAsync(new RequestListenFeedback
                 {
                     FileID = _listenData.FileID,
@@ -290,7 +290,7 @@ namespace PeldaLin.MobileApp.Services
                     }
                 );
             }
-            catch (APIStatusException ex) when (ex.StatusCode == System.Net.HttpStatusCode.NotModified)
+            catch (APIStatusException ex) when (ex.StatusCode == APIStatusCodeEnum.NoChange)
             {
                 //Not modified since last check so return locally stored data and do not update
             }
@@ -315,6 +315,18 @@ namespace PeldaLin.MobileApp.Services
             // Set last so any later ListenGetAsync or UserGetAsync throws instead of registering a
             // new device.
             _accountDeleted = true;
+        }
+        public async Task<UserData> UserPurchaseAsync()
+        {
+            _userData = await GetAsync<RequestUserPurchase, UserData>(
+                "api/User/Purchase",
+                new RequestUserPurchase
+                {
+                    PrivateToken = _settingsService.PrivateToken,
+                    PublicToken = _settingsService.PublicToken
+                }
+            );
+            return _userData;
         }
     }
 }

@@ -96,7 +96,7 @@ namespace PeldaLin.MobileApp.ViewModels
 					var currentPage = Application.Current.MainPage.Navigation.NavigationStack.LastOrDefault();
 					if (!(currentPage is SubmissionNewPage))
 					{
-						await Application.Current.MainPage.Navigation.PushAsync(new SubmissionNewPage(new SubmissionNewViewModel(_dataService, ald, _userData)));
+						await Application.Current.MainPage.Navigation.PushAsync(new SubmissionNewPage(new SubmissionNewViewModel(_dataService, _analyticsService, _userData)));
 					}
 				});
 			}
@@ -229,7 +229,7 @@ namespace PeldaLin.MobileApp.ViewModels
 			}
 
 			ShowContent = true;
-			Submissions = _userData.Submissions.Select(m => new SubmissionResultViewModel(_dataService, ald, m)).ToList();
+			Submissions = _userData.Submissions.Select(m => new SubmissionResultViewModel(_dataService, _analyticsService, m)).ToList();
 			ShowLoading = false;
 
 			ShowSubmissions = Submissions.Any();

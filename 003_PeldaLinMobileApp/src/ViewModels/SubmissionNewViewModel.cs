@@ -155,7 +155,7 @@ namespace PeldaLin.MobileApp.ViewModels
                     // This must run before the phrase lookup below, which reads
                     // UserIntendedLanguage. For other types the value set in the constructor, the
                     // current culture name, stays.
-                    if (_submissionTypeAndMeta_SubmissionType.Value == SubmissionTypeEnum.Foreign_Language)
+                    if (_submissionTypeAndMeta_SubmissionType.Value == SubmissionTypeEnum.Foreign_Language_Student)
                     {
                         _submission.UserIntendedLanguage = _submissionTypeAndMeta_ForeignLanguageIntendedLanguage;
                     }
@@ -393,7 +393,7 @@ namespace PeldaLin.MobileApp.ViewModels
             }
         }
 
-        public bool SubmissionTypeAndMeta_ShowCustomDataForeignLanguage => _submissionTypeAndMeta_SubmissionType != null && _submissionTypeAndMeta_SubmissionType.Value == SubmissionTypeEnum.Foreign_Language;
+        public bool SubmissionTypeAndMeta_ShowCustomDataForeignLanguage => _submissionTypeAndMeta_SubmissionType != null && _submissionTypeAndMeta_SubmissionType.Value == SubmissionTypeEnum.Foreign_Language_Student;
         public List<string> SubmissionTypeAndMeta_ForeignLanguageIntendedLanguageList => ENUMLOOKUP_SUBMISSIONTYPE_INTENDEDLANGUAGES.Keys.ToList();
 
         public string SubmissionTypeAndMeta_ForeignLanguageIntendedLanguage
@@ -461,7 +461,7 @@ namespace PeldaLin.MobileApp.ViewModels
                 {
                     // Next is allowed only when a type is chosen and, for Foreign_Language,
                     // Speech_Therapy or Transgender, that type's detail value is also set.
-                    return _submissionTypeAndMeta_SubmissionType != null && (_submissionTypeAndMeta_SubmissionType.Value != SubmissionTypeEnum.Foreign_Language || !String.IsNullOrEmpty(_submissionTypeAndMeta_ForeignLanguageIntendedLanguage)) && (_submissionTypeAndMeta_SubmissionType.Value != SubmissionTypeEnum.Speech_Therapy || _submissionTypeAndMeta_SpeechTherapyUnderlyingCondition != null) && (_submissionTypeAndMeta_SubmissionType.Value != SubmissionTypeEnum.Transgender || _submissionTypeAndMeta_TransgenderSubType != null);
+                    return _submissionTypeAndMeta_SubmissionType != null && (_submissionTypeAndMeta_SubmissionType.Value != SubmissionTypeEnum.Foreign_Language_Student || !String.IsNullOrEmpty(_submissionTypeAndMeta_ForeignLanguageIntendedLanguage)) && (_submissionTypeAndMeta_SubmissionType.Value != SubmissionTypeEnum.Speech_Therapy || _submissionTypeAndMeta_SpeechTherapyUnderlyingCondition != null) && (_submissionTypeAndMeta_SubmissionType.Value != SubmissionTypeEnum.Transgender || _submissionTypeAndMeta_TransgenderSubType != null);
                 });
             }
         }

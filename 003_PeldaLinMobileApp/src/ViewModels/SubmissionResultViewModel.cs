@@ -39,7 +39,7 @@ namespace PeldaLin.MobileApp.ViewModels
         public string ListView_Detail =>
             _model.Status == SumbissionStatusEnum.Completed
                 ? Resources.SubmissionResult_Status_Completed
-                : _model.Status == SumbissionStatusEnum.New || _model.Status == SumbissionStatusEnum.Processing
+                : _model.Status == SumbissionStatusEnum.Awaiting || _model.Status == SumbissionStatusEnum.ReSubmitted
                 ? Resources.SubmissionResult_Status_Waiting
                 : _model.Status == SumbissionStatusEnum.Reported
                 ? Resources.SubmissionResult_Status_Reported
@@ -117,7 +117,7 @@ namespace PeldaLin.MobileApp.ViewModels
         public bool ShowMessage => _model.Status != SumbissionStatusEnum.Completed;
 
         public string Message =>
-            _model.Status == SumbissionStatusEnum.New || _model.Status == SumbissionStatusEnum.Processing
+            _model.Status == SumbissionStatusEnum.Awaiting || _model.Status == SumbissionStatusEnum.ReSubmitted
                 ? Resources.SubmissionResult_Message_Waiting
                 : _model.Status == SumbissionStatusEnum.InProgress
                     ? $"{_model.Feedback.Count} {Resources.SubmissionResult_Message_InProgress}"
@@ -136,7 +136,7 @@ namespace PeldaLin.MobileApp.ViewModels
         public List<SubmissionResultCommentViewModel> Comments =>
             _model.Feedback
                     .Where(m => !String.IsNullOrWhiteSpace(m.Comment))
-                    .Select(m => new SubmissionResultCommentViewModel(_dataService, ald, _model, m))
+                    .Select(m => new SubmissionResultCommentViewModel(_dataService, _analyticsService, _model, m))
                     .ToList();
 
         /// <summary>

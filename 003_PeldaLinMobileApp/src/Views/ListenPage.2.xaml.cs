@@ -7,13 +7,9 @@ using AppResources = PeldaLin.MobileApp.Properties.Resources;
 
 namespace PeldaLin.MobileApp.Views
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class ListenPage : ContentPage
 	{
-        public ListenPage()
-		{
-			InitializeComponent ();
-		}
+		private ScrollView DataScroll;
 
 		/// <summary>
 		/// Throws InvalidCastException if the key is missing or not a Color; the keys used must
@@ -178,7 +174,7 @@ namespace PeldaLin.MobileApp.Views
 
 			var questionsLayout = new StackLayout { Spacing = 0 };
 			questionsLayout.SetBinding(BindableLayout.ItemsSourceProperty, "Data_Questions");
-			var questionTemplate = new DataTemplate(new QuestionTemplateLoader { root = this }.LoadDataTemplate);
+			var questionTemplate = CreateQuestionTemplate();
 			BindableLayout.SetItemTemplate(questionsLayout, questionTemplate);
 			questionsSection.Children.Add(questionsLayout);
 

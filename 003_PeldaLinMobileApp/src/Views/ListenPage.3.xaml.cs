@@ -4,7 +4,6 @@ using Xamarin.Forms.Xaml;
 
 namespace PeldaLin.MobileApp.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ListenPage : ContentPage
     {
         private ListenViewModel _viewModel;
@@ -13,7 +12,5 @@ namespace PeldaLin.MobileApp.Views
         /// are not picked up, and a null result is retried.
         /// </summary>
         public ListenViewModel ViewModel => _viewModel ?? (_viewModel = BindingContext as ListenViewModel);
-
-        public ListenPage() => InitializeComponent();      
     }
 }

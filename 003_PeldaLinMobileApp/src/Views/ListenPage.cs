@@ -3,7 +3,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace PeldaLin.MobileApp.Views {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ListenPage : ContentPage {
 
         /// <summary>
@@ -35,6 +34,51 @@ namespace PeldaLin.MobileApp.Views {
                 questionLayout.Children.Add(answersLayout);
 
                 return questionLayout;
+            });
+        }
+
+        /// <summary>
+        /// One answer tile: an outer frame that sends SelectAnswerCommand with the tile's Index when
+        /// tapped, an inner frame, and the answer text; both frames and the label follow the
+        /// tile's selected style.
+        /// </summary>
+        private DataTemplate CreateAnswerTemplate() {
+            return new DataTemplate(() => {
+                var outerFrame = new Frame {
+                    Padding = new Thickness(0),
+                    Margin = new Thickness(4),
+                    HasShadow = false,
+                    BorderColor = (Color)FindStaticResource("secondary_text")
+                };
+                outerFrame.SetBinding(StyleProperty, nameof(ListenQuestionAnswerViewModel.StyleFrame));
+                var tap = new TapGestureRecognizer();
+                tap.SetBinding(TapGestureRecognizer.CommandProperty, nameof(ListenQuestionAnswerViewModel.SelectAnswerCommand));
+                tap.SetBinding(TapGestureRecognizer.CommandParameterProperty, nameof(ListenQuestionAnswerViewModel.Index));
+                outerFrame.GestureRecognizers.Add(tap);
+
+                var innerFrame = new Frame {
+                    Margin = new Thickness(2),
+                    IsTabStop = true,
+                    Padding = new Thickness(0),
+                    HasShadow = false
+                };
+                innerFrame.SetBinding(StyleProperty, nameof(ListenQuestionAnswerViewModel.StyleFrame));
+
+                var answerLabel = new Label {
+                    VerticalTextAlignment = TextAlignment.Center,
+                    FontSize = Device.GetNamedSize(NamedSize.Caption, typeof(Label)),
+                    Padding = new Thickness(5, 1, 8, 1),
+                    Margin = new Thickness(0),
+                    CharacterSpacing = 0,
+                    LineBreakMode = LineBreakMode.NoWrap,
+                    MaxLines = 1
+                };
+                answerLabel.SetBinding(StyleProperty, nameof(ListenQuestionAnswerViewModel.StyleLabel));
+                answerLabel.SetBinding(Label.TextProperty, nameof(ListenQuestionAnswerViewModel.Text));
+                innerFrame.Content = answerLabel;
+                outerFrame.Content = innerFrame;
+
+                return outerFrame;
             });
         }
 

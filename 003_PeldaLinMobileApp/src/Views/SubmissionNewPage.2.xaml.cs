@@ -3,7 +3,6 @@ using Xamarin.Forms;
 
 namespace PeldaLin.MobileApp.Views
 {
-    [Xamarin.Forms.Xaml.XamlCompilation(Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
     public partial class SubmissionNewPage : ContentPage
     {
         /// <summary>

@@ -4,7 +4,7 @@ namespace PeldaLin.MobileApp.Views
 {
     public partial class SubmissionNewPage : ContentPage
     {
-        private DataTemplate CreateQuestionTemplate()
+        private DataTemplate CreateAnswerTemplate()
         {
             // Page resources take precedence over application resources; a key found in neither
             // yields null, and the callers then leave that property at its default.

@@ -1,5 +1,3 @@
-using PeldaLin.MobileApp.Interfaces;
-using PeldaLin.MobileApp.Models;
 using PeldaLin.MobileApp.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -13,9 +11,26 @@ namespace PeldaLin.MobileApp.Views
         /// BindingContext must be a SubmissionNewViewModel, since the XAML compiles its bindings
         /// against it.
         /// </summary>
-        public SubmissionNewPage()
+        public SubmissionNewPage(SubmissionNewViewModel viewModel)
         {
             InitializeComponent();
+            BindableLayout.SetItemTemplate(QuestionsLayout, CreateQuestionTemplate());
+
+            BindingContext = viewModel;
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+
+            ((ViewModelBase)BindingContext).Appearing();
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+
+            ((ViewModelBase)BindingContext).Disappearing();
         }
     }
 }

@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 
-namespace PeldaLin.MobileApp.Services.Interfaces
+namespace PeldaLin.MobileApp.Services
 {
     /// <summary>
     /// Ads are keyed by a name; an ad is shown by the same name it was loaded under.

@@ -1,6 +1,6 @@
 using System;
 
-namespace PeldaLin.MobileApp.Services.Interfaces
+namespace PeldaLin.MobileApp.Services
 {
     /// <summary>
     /// Reports events, errors and the current screen to analytics.

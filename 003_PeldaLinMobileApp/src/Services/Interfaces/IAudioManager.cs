@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 
-namespace PeldaLin.MobileApp.Services.Interfaces
+namespace PeldaLin.MobileApp.Services
 {
     /// <summary>
     /// Recording, playback and conversion between wave, FLAC and MP4 byte arrays.

@@ -2,7 +2,7 @@ using PeldaLin.Common.Data;
 using PeldaLin.Common.Requests;
 using System.Threading.Tasks;
 
-namespace PeldaLin.MobileApp.Services.Interfaces
+namespace PeldaLin.MobileApp.Services
 {
     /// <summary>
     /// Server calls for listening, rating, submitting and the user account.

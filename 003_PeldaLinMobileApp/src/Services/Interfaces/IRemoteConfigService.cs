@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 
-namespace PeldaLin.MobileApp.Services.Interfaces
+namespace PeldaLin.MobileApp.Services
 {
     public interface IRemoteConfigService
     {

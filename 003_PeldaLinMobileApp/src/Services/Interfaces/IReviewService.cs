@@ -1,7 +1,7 @@
 using System.Threading.Tasks;
 using Xamarin.Forms;
 
-namespace PeldaLin.MobileApp.Services.Interfaces
+namespace PeldaLin.MobileApp.Services
 {
     /// <summary>
     /// Store review prompts and links to the app's store page.

@@ -1,4 +1,4 @@
-namespace PeldaLin.MobileApp.Services.Interfaces
+namespace PeldaLin.MobileApp.Services
 {
     /// <summary>
     /// Persisted user tokens and first-run flag; Reset clears saved state.
