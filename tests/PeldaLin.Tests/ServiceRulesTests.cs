@@ -1,0 +1,117 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using PeldaLin.Common;
+using PeldaLin.MobileApp.Services;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xunit;
+
+namespace PeldaLin.Tests
+{
+    /// <summary>
+    /// The rules of the app's services that need no phone.
+    /// </summary>
+    public class ServiceRulesTests
+    {
+        /// <summary>
+        /// Reaches the base class's PCM16 and WAV helpers; the device members are not used.
+        /// </summary>
+        private class WaveAudioManager : AudioManager
+        {
+            public Task<byte[]> ToWave(byte[] pcm, int sampleRate) => ConvertPCM16ToWaveAsync(pcm, sampleRate);
+            public Task<Tuple<int, byte[]>> ToPcm(byte[] wave) => ConvertWaveToPCM16Async(wave);
+            public override Task RecordInitAsync() => throw new NotSupportedException();
+            public override Task<byte[]> RecordWaveAsync(int maxTimeInSeconds) => throw new NotSupportedException();
+            public override Task PlayAsync(byte[] audiodata) => throw new NotSupportedException();
+            public override Task PlayAsync(string fileName) => throw new NotSupportedException();
+            public override Task<bool> VerifyAudio(byte[] audioData) => throw new NotSupportedException();
+            public override Task StopAsync() => throw new NotSupportedException();
+            public override bool IsVolumeZero() => throw new NotSupportedException();
+            public override Task<byte[]> ConvertWaveToMP4Async(byte[] waveData) => throw new NotSupportedException();
+        }
+
+        [Fact]
+        public async Task AudioManager_WritesTheWaveHeaderAndReadsItBack()
+        {
+            var audio = new WaveAudioManager();
+            var pcm = Enumerable.Range(0, 2000).Select(i => (byte)i).ToArray();
+
+            var wave = await audio.ToWave(pcm, 16000);
+
+            Assert.Equal(44 + pcm.Length, wave.Length);
+            Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(wave, 0, 4));
+            Assert.Equal(wave.Length - 8, BitConverter.ToInt32(wave, 4));
+            Assert.Equal("WAVEfmt ", System.Text.Encoding.ASCII.GetString(wave, 8, 8));
+            Assert.Equal(1, BitConverter.ToInt16(wave, 22));
+            Assert.Equal(32000, BitConverter.ToInt32(wave, 28));
+            Assert.Equal(2, BitConverter.ToInt16(wave, 32));
+            Assert.Equal(16, BitConverter.ToInt16(wave, 34));
+            Assert.Equal("data", System.Text.Encoding.ASCII.GetString(wave, 36, 4));
+            Assert.Equal(pcm.Length, BitConverter.ToInt32(wave, 40));
+
+            var back = await audio.ToPcm(wave);
+            Assert.Equal(16000, back.Item1);
+            Assert.Equal(pcm, back.Item2);
+        }
+
+        [Fact]
+        public async Task AudioManager_ConvertsWaveToFlac()
+        {
+            var audio = new WaveAudioManager();
+            var wave = await audio.ToWave(new byte[10000], 44100);
+
+            var flac = await audio.ConvertWaveToFlacAsync(wave);
+
+            Assert.Equal("fLaC", System.Text.Encoding.ASCII.GetString(flac, 0, 4));
+            // STREAMINFO follows the 4-byte block header: the sample rate is the first 20 bits
+            // after the block and frame sizes.
+            var sampleRate = (flac[18] << 12) | (flac[19] << 4) | (flac[20] >> 4);
+            Assert.Equal(44100, sampleRate);
+        }
+
+        [Fact]
+        public void QuestionManager_ReadsTheSnapshotBackFromItsFile()
+        {
+            var folder = Directory.CreateTempSubdirectory().FullName;
+            Environment.SetEnvironmentVariable("PELDALIN_DATA", folder);
+            try
+            {
+                var fileID = Guid.NewGuid().ToString();
+                QuestionManager.Populate(fileID, new[] { QuestionEnum.Age, QuestionEnum.Overall });
+                var file = Path.Combine(FileSystem.AppDataDirectory, fileID + ".questions");
+                Assert.Contains($"{fileID}-Age-text:{QuestionManager.GetText(QuestionEnum.Age)}", File.ReadAllLines(file));
+
+                // Loading another file drops the first from memory; the saved wording then comes
+                // back from its file, not from the current resources.
+                QuestionManager.Populate(Guid.NewGuid().ToString(), new[] { QuestionEnum.Age });
+                File.WriteAllText(file, $"{fileID}-Age-text:How old: then?\n{fileID}-Age-answers:Young,Old\n");
+
+                Assert.Equal("How old: then?", QuestionManager.GetText(fileID, QuestionEnum.Age));
+                Assert.Equal(new[] { "Young", "Old" }, QuestionManager.GetAnswers(fileID, QuestionEnum.Age));
+                Assert.Equal("", QuestionManager.GetHelpText(fileID, QuestionEnum.Age));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PELDALIN_DATA", null);
+            }
+        }
+
+        [Fact]
+        public void PhraseManager_WrapsTheIndexRoundThePhrases()
+        {
+            var culture = CultureInfo.InvariantCulture;
+            var first = PhraseManager.GetPhrase(culture, SubmissionTypeEnum.General, 0);
+            var second = PhraseManager.GetPhrase(culture, SubmissionTypeEnum.General, 1);
+
+            Assert.NotEqual(first, second);
+            Assert.Equal(first, PhraseManager.GetPhrase(culture, SubmissionTypeEnum.General, 2));
+            Assert.True(PhraseManager.HasMultiplePhrasesAvailable(culture, SubmissionTypeEnum.General));
+            // A single phrase comes back for every index.
+            Assert.False(PhraseManager.HasMultiplePhrasesAvailable(culture, SubmissionTypeEnum.Singing));
+            Assert.Equal(PhraseManager.GetPhrase(culture, SubmissionTypeEnum.Singing, 0), PhraseManager.GetPhrase(culture, SubmissionTypeEnum.Singing, 7));
+        }
+    }
+}
