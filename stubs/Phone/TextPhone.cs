@@ -350,7 +350,8 @@ namespace PeldaLin.Phone
             }
             if (dialog != null)
             {
-                if (line != "")
+                // An empty line shows the dialog again, but answers a prompt with blank text.
+                if (line != "" || dialog is PromptArguments)
                 {
                     Answer(dialog, line);
                 }
@@ -584,6 +585,11 @@ namespace PeldaLin.Phone
                     {
                         s.Line("(busy)");
                     }
+                    return;
+                case PeldaLin.MobileApp.Controls.PercentBarAnimatedView bar:
+                    // The app's share bar, drawn as ten cells and its percentage.
+                    var share = bar.Value ?? 0;
+                    s.Line("[" + new string('#', (int)Math.Round(share * 10)).PadRight(10, '-') + "] " + Math.Round(share * 100) + "%");
                     return;
                 case ListView list:
                     DrawList(list, s);
