@@ -1,0 +1,146 @@
+using System;
+using System.IO;
+using System.Linq;
+using PeldaLin.Common;
+using PeldaLin.Common.Requests;
+using PeldaLin.MobileApp.Properties;
+using Xunit;
+
+namespace PeldaLin.Tests
+{
+    /// <summary>
+    /// Each job of the app, run from the start on the text phone against the API server stand-in,
+    /// as a user would.
+    /// </summary>
+    public class AppJobTests
+    {
+        static readonly string Server = TestServer.Start();
+
+        /// <summary>A short mono PCM16 clip for the phone's microphone.</summary>
+        internal static string Microphone()
+        {
+            var path = Path.Combine(Directory.CreateTempSubdirectory("mic").FullName, "voice.wav");
+            var pcm = new byte[16000 * 2 / 4];
+            using (var writer = new BinaryWriter(File.Create(path)))
+            {
+                writer.Write("RIFF".ToCharArray()); writer.Write(36 + pcm.Length); writer.Write("WAVEfmt ".ToCharArray());
+                writer.Write(16); writer.Write((short)1); writer.Write((short)1); writer.Write(16000); writer.Write(32000);
+                writer.Write((short)2); writer.Write((short)16); writer.Write("data".ToCharArray()); writer.Write(pcm.Length); writer.Write(pcm);
+            }
+            return path;
+        }
+
+        /// <summary>Agrees to the disclaimer on a new phone, leaving it on the tabs.</summary>
+        internal static AppDriver NewPhone(string api = null, string microphone = null, bool volumeZero = false)
+        {
+            var phone = new AppDriver(api ?? Server, microphone: microphone, volumeZero: volumeZero);
+            phone.Tap(Resources.Disclaimer_UI_Agree);
+            return phone;
+        }
+
+        /// <summary>Submits a voice from My Voice with the default questions, and finishes.</summary>
+        internal static void Submit(AppDriver phone, string description, bool allowComments = true)
+        {
+            phone.Input("tab 2");
+            phone.Tap("button \"" + Resources.SubmissionList_UI_NewSubmission);
+            phone.Tap("editor", description);
+            phone.Tap("picker", "General");
+            phone.Tap("button \"Next\"");
+            phone.Tap("image button (ic_mic_black_24)");
+            phone.WaitFor("image button (ic_play_arrow_black_24)");
+            phone.Tap("button \"Next\"");
+            if (allowComments) phone.Tap("switch off");
+            phone.Tap("button \"Next\"");
+            phone.WaitFor(Resources.SubmissionNew_UI_Disclaimer_AgreeRequired);
+            phone.Tap("switch off", nth: 2);
+            phone.Tap("button \"" + Resources.SubmissionNew_UI_Submit);
+            phone.Tap("button \"" + Resources.SubmissionNew_UI_Next);
+            phone.WaitFor(description);
+        }
+
+        [Fact]
+        public void FirstStart_ShowsTheDisclaimerOnce()
+        {
+            string folder;
+            using (var phone = new AppDriver(Server))
+            {
+                Assert.Contains("== DisclaimerPage", phone.Screen);
+                phone.Tap(Resources.Disclaimer_UI_Agree);
+                phone.WaitFor(Resources.Main_UI_Listen);
+                Assert.Contains(Resources.Main_UI_Me, phone.Screen);
+                folder = phone.Folder;
+            }
+            using (var phone = new AppDriver(Server, folder))
+            {
+                Assert.DoesNotContain("DisclaimerPage", phone.Screen);
+                phone.WaitFor("tabs: [1 " + Resources.Main_UI_Listen);
+            }
+        }
+        [Fact]
+        public void MyVoice_RegistersAndListsTheSubmissionsWithTheirStatus()
+        {
+            using (var phone = NewPhone(microphone: Microphone()))
+            {
+                int registered = AppDriver.SentCount("api/User/Register");
+                phone.Input("tab 2");
+                phone.WaitFor(Resources.SubmissionList_UI_FirstTime);
+                phone.Tap("button \"New Feedback Request\"");
+                phone.WaitFor("== SubmissionNewPage");
+                phone.Input("back");
+
+                Submit(phone, "my voice");
+                Assert.Contains("row: ic_chevron_right_black_24 | my voice | " + Resources.SubmissionResult_Status_Waiting, phone.Screen);
+                Assert.Contains(Resources.SubmissionList_UI_NewSubmissionNotAvailable, phone.Screen);
+                Assert.Equal(registered, AppDriver.SentCount("api/User/Register"));
+            }
+        }
+
+        [Fact]
+        public void MyVoice_ServerDownShowsTheErrorAndRetry()
+        {
+            using (var phone = NewPhone(TestServer.Down()))
+            {
+                phone.Input("tab 2");
+                phone.WaitFor("button \"" + Resources.SubmissionList_UI_Retry);
+                var error = phone.Screen;
+                Assert.Contains("refused", error);
+                phone.Tap("button \"" + Resources.SubmissionList_UI_Retry);
+                phone.WaitFor("button \"" + Resources.SubmissionList_UI_Retry);
+            }
+        }
+
+        [Fact]
+        public void MyVoice_UnknownAccountResetsTheTokensOnContinue()
+        {
+            string folder;
+            using (var phone = NewPhone())
+            {
+                phone.Input("tab 2");
+                phone.WaitFor(Resources.SubmissionList_UI_FirstTime);
+                folder = phone.Folder;
+            }
+            // Another server knows none of this phone's tokens.
+            using (var phone = new AppDriver(TestServer.Start(), folder))
+            {
+                phone.Answer(Resources.General_Error_AccountNotFound_Title, "2");
+                phone.WaitFor(Resources.General_Error_AccountNotFound);
+                phone.Input("tab 2");
+                phone.Answer(Resources.General_Error_AccountNotFound_Title, "1");
+                phone.WaitFor(Resources.SubmissionList_UI_FirstTime);
+            }
+        }
+
+        [Fact]
+        public void MyVoice_OldAppAsksForTheUpdateAndOpensTheStore()
+        {
+            using (var phone = NewPhone(TestServer.Start("--min-version", "99.0")))
+            {
+                phone.Answer(Resources.General_Error_AppUpdateRequired_Title, "2");
+                phone.Input("tab 2");
+                phone.Answer(Resources.General_Error_AppUpdateRequired_Title, "1");
+                phone.WaitFor(Resources.General_Error_AppUpdateRequired);
+                phone.WaitForPrinted("[store] open store listing of com.TelsaRen.PeldaLin");
+            }
+        }
+    }
+}
