@@ -2,7 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using PeldaLin.Common;
+using PeldaLin.Common.Data;
 using PeldaLin.Common.Requests;
+using PeldaLin.MobileApp;
+using PeldaLin.MobileApp.Services;
 using PeldaLin.MobileApp.Properties;
 using Xunit;
 
@@ -140,6 +143,104 @@ namespace PeldaLin.Tests
                 phone.Answer(Resources.General_Error_AppUpdateRequired_Title, "1");
                 phone.WaitFor(Resources.General_Error_AppUpdateRequired);
                 phone.WaitForPrinted("[store] open store listing of com.TelsaRen.PeldaLin");
+            }
+        }
+        [Fact]
+        public void NewSubmission_RecordsChoosesQuestionsAndUploads()
+        {
+            using (var phone = NewPhone())
+            {
+                phone.Input("tab 2");
+                phone.Tap("button \"" + Resources.SubmissionList_UI_NewSubmission);
+                // No microphone: the form can't load until one is there.
+                phone.Tap("button \"Tap again to retry and load form");
+                phone.WaitFor("button \"Tap again to retry and load form");
+                phone.Phone.Microphone = Microphone();
+                phone.Tap("button \"Tap again to retry and load form");
+
+                phone.Tap("editor", "my transition");
+                phone.Tap("picker", "Transgender");
+                Assert.Contains("(disabled)", phone.Entry("button \"Next\""));
+                phone.Tap("picker (none)", "Trans-woman");
+                phone.Tap("button \"Next\"");
+
+                var phrase = phone.Entry("tap: ");
+                phone.Tap("button \"Refresh\"");
+                Assert.NotEqual(phrase, phone.Entry("tap: "));
+                phone.Tap("tap: ");
+                phone.Answer(Resources.SubmissionNew_CustomPhrase_Title, "");
+                phone.WaitFor("tap: " + Resources.SubmissionNew_CustomPhrase_DefaultValue);
+                phone.Tap("tap: ");
+                phone.Answer(Resources.SubmissionNew_CustomPhrase_Title, "my own words");
+                phone.WaitFor("tap: my own words");
+
+                Assert.Contains("(disabled)", phone.Entry("button \"Next\""));
+                phone.Tap("image button (ic_mic_black_24)");
+                phone.Tap("image button (ic_play_arrow_black_24)");
+                phone.WaitForPrinted("audio: played");
+                phone.Tap("button \"Reset\"");
+                phone.Tap("image button (ic_mic_black_24)");
+                phone.Tap("button \"Next\"", nth: 1);
+
+                // The subtype's five questions come chosen; one to five may go.
+                phone.WaitFor("Resonance");
+                phone.Tap("check box off");
+                Assert.Contains("(disabled)", phone.Entry("button \"Next\""));
+                phone.Tap("check box on");
+                phone.Tap("switch off");
+                phone.Tap("button \"Next\"");
+
+                Assert.Contains("(disabled)", phone.Entry("button \"" + Resources.SubmissionNew_UI_Submit));
+                phone.Tap("switch off");
+                Assert.Contains("(disabled)", phone.Entry("button \"" + Resources.SubmissionNew_UI_Submit));
+                phone.Tap("switch off");
+                phone.Tap("button \"" + Resources.SubmissionNew_UI_Submit);
+                phone.WaitFor(Resources.SubmissionNew_UI_Finished);
+                Assert.Contains("ad: shown Submit", phone.Printed);
+
+                var upload = AppDriver.LastSent<RequestSubmissionUpload>("api/Submission/Upload");
+                Assert.Equal("my own words", upload.SubmissionData.Phrase);
+                Assert.Equal(SubmissionTypeEnum.Transgender, upload.SubmissionData.SubmissionType);
+                Assert.Equal(5, upload.SubmissionData.Questions.Count);
+                Assert.True(upload.SubmissionData.AllowComments);
+                Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(upload.AudioDataMP4, 0, 4));
+                Assert.Equal("fLaC", System.Text.Encoding.ASCII.GetString(upload.AudioDataFlac, 0, 4));
+
+                phone.Tap("button \"" + Resources.SubmissionNew_UI_Next);
+                phone.WaitFor("my transition | " + Resources.SubmissionResult_Status_Waiting);
+            }
+        }
+
+        [Fact]
+        public void NewSubmission_FailedUploadShowsItsErrorAndRetrySendsAgain()
+        {
+            using (var phone = NewPhone(TestServer.Start(), Microphone()))
+            {
+                phone.Input("tab 2");
+                phone.Tap("button \"" + Resources.SubmissionList_UI_NewSubmission);
+                phone.Tap("picker", "General");
+                phone.Tap("button \"Next\"");
+                phone.Tap("image button (ic_mic_black_24)");
+                phone.WaitFor("image button (ic_play_arrow_black_24)");
+                phone.Tap("button \"Next\"");
+                phone.Tap("button \"Next\"");
+                phone.Tap("switch off", nth: 2);
+
+                // The account's one submission goes up another way first, so the server refuses this one.
+                var other = Ioc.Resolve<IDataService>().SubmissionUploadAsync(new RequestSubmissionUpload
+                {
+                    AudioDataMP4 = File.ReadAllBytes(phone.Phone.Microphone),
+                    SubmissionData = new SubmissionData { SubmissionType = SubmissionTypeEnum.General, Questions = { QuestionEnum.Age } }
+                });
+                Assert.True(phone.Phone.RunUntil(() => other.IsCompleted, TimeSpan.FromSeconds(30)));
+
+                phone.Tap("button \"" + Resources.SubmissionNew_UI_Submit);
+                phone.WaitFor(Resources.SubmissionNew_UI_Sent);
+                var sent = AppDriver.SentCount("api/Submission/Upload");
+                Assert.Null(AppDriver.LastSent<RequestSubmissionUpload>("api/Submission/Upload").AudioDataFlac);
+                phone.Tap("button \"" + Resources.SubmissionNew_UI_Retry);
+                phone.WaitFor(Resources.SubmissionNew_UI_Sent);
+                Assert.Equal(sent + 1, AppDriver.SentCount("api/Submission/Upload"));
             }
         }
     }
