@@ -164,8 +164,11 @@ namespace PeldaLin.MobileApp.Services
             else
             {
                 // Reuses the request started on the previous call instead of waiting for a fresh
-                // round trip.
-                _listenData = await _listenDataPrefetch;
+                // round trip. It is used once, so a failed prefetch (204 when none was left) is
+                // not thrown again by every later call.
+                var prefetch = _listenDataPrefetch;
+                _listenDataPrefetch = null;
+                _listenData = await prefetch;
             }
             if (_listenData != null)
             {
