@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using PeldaLin.Common;
 using PeldaLin.Common.Data;
 using PeldaLin.Common.Requests;
@@ -60,6 +62,48 @@ namespace PeldaLin.Tests
             phone.Tap("button \"" + Resources.SubmissionNew_UI_Next);
             phone.WaitFor(description);
         }
+
+        /// <summary>Taps the first answer of every question on the Listen page.</summary>
+        internal static void AnswerEveryQuestion(AppDriver phone)
+        {
+            var lines = phone.Screen.Split('\n');
+            var start = Array.FindIndex(lines, l => l.StartsWith(Resources.Listen_UI_QuestionPrompt));
+            var firsts = Enumerable.Range(start + 1, lines.Length - start - 1)
+                .Where(i => lines[i].Contains("] tap: ") && !lines[i - 1].StartsWith("["))
+                .Select(i => lines[i].Substring(lines[i].IndexOf("tap: ")))
+                .ToList();
+            Assert.NotEmpty(firsts);
+            firsts.ForEach(answer => phone.Tap(answer));
+        }
+
+        /// <summary>
+        /// Uploads a clip as a new user of the server the last phone used, through the app's own
+        /// DataService, without a phone of its own.
+        /// </summary>
+        internal static void UploadFromAnotherUser(byte[] audio, string phrase)
+        {
+            var phoneFolder = Environment.GetEnvironmentVariable("PELDALIN_DATA");
+            Environment.SetEnvironmentVariable("PELDALIN_DATA", Directory.CreateTempSubdirectory("user").FullName);
+            try
+            {
+                var data = new DataService(Ioc.Resolve<IAnalyticsService>(), new SettingsService(), Ioc.Resolve<IAudioManager>());
+                Task.Run(async () =>
+                {
+                    await data.UserGetAsync();
+                    await data.SubmissionUploadAsync(new RequestSubmissionUpload
+                    {
+                        AudioDataMP4 = audio,
+                        SubmissionData = new SubmissionData { SubmissionType = SubmissionTypeEnum.General, Phrase = phrase, Questions = { QuestionEnum.Age } }
+                    });
+                }).Wait();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PELDALIN_DATA", phoneFolder);
+            }
+        }
+
+        static int Played(AppDriver phone) => Regex.Matches(phone.Printed, "audio: playing").Count;
 
         [Fact]
         public void FirstStart_ShowsTheDisclaimerOnce()
@@ -241,6 +285,70 @@ namespace PeldaLin.Tests
                 phone.Tap("button \"" + Resources.SubmissionNew_UI_Retry);
                 phone.WaitFor(Resources.SubmissionNew_UI_Sent);
                 Assert.Equal(sent + 1, AppDriver.SentCount("api/Submission/Upload"));
+            }
+        }
+        [Fact]
+        public void Listen_PlaysAnswersSendsAndMovesOnToTheNextVoice()
+        {
+            var api = TestServer.Start();
+            using (var first = NewPhone(api, Microphone())) Submit(first, "first");
+            using (var second = NewPhone(api, Microphone())) Submit(second, "second", allowComments: false);
+            using (var phone = NewPhone(api))
+            {
+                var submit = "button \"" + Resources.Listen_UI_Submit;
+                var finished = "button \"" + Resources.Listen_UI_Finished.Split('\n')[0];
+                Assert.Contains("(disabled)", phone.Entry(submit));
+                AnswerEveryQuestion(phone);
+                phone.Tap(submit);
+                phone.Answer(Resources.Listen_Error_NotListened_Title, "ok");
+
+                phone.Phone.VolumeZero = true;
+                phone.Tap("tap: ic_play_arrow_black_96");
+                phone.Answer(Resources.General_PlayBackVolumeIsZero_Title, "ok");
+                Assert.Equal(0, Played(phone));
+                phone.Phone.VolumeZero = false;
+                phone.Tap("tap: ic_play_arrow_black_96");
+                phone.WaitForPrinted("audio: played");
+
+                // The first voice allows comments, and the comment goes along.
+                phone.Tap("editor", "nice voice");
+                phone.Tap(submit);
+                phone.WaitFor(finished);
+                var feedback = AppDriver.LastSent<RequestListenFeedback>("api/Listen/GiveFeedback");
+                Assert.Equal("nice voice", feedback.Feedback.Comment);
+                Assert.All(feedback.Feedback.Questions, q => Assert.Equal(0, q.Answer));
+                // Too few days and events yet for the review prompt.
+                Assert.False(phone.Phone.HasDialog);
+
+                // The next voice plays by itself; it allows no comments.
+                phone.Tap(finished);
+                Assert.True(phone.Phone.RunUntil(() => Played(phone) == 2 && phone.Printed.EndsWith("audio: played"), TimeSpan.FromSeconds(30)));
+                Assert.DoesNotContain("editor", phone.Screen);
+                AnswerEveryQuestion(phone);
+                phone.Tap(submit);
+                phone.Tap(finished);
+                phone.WaitFor(Resources.Listen_Error_NoSubmissionsFound);
+
+                // A voice uploaded later is found by Retry.
+                UploadFromAnotherUser(File.ReadAllBytes(Microphone()), "a later voice");
+                phone.Tap("button \"" + Resources.Listen_UI_Retry);
+                phone.WaitFor("a later voice");
+            }
+        }
+
+        [Fact]
+        public void Listen_ReportsACorruptClipAndMovesOn()
+        {
+            using (var phone = NewPhone(TestServer.Start()))
+            {
+                phone.WaitFor(Resources.Listen_Error_NoSubmissionsFound);
+                UploadFromAnotherUser(new byte[] { 1, 2, 3, 4 }, "broken");
+                UploadFromAnotherUser(File.ReadAllBytes(Microphone()), "sound");
+                phone.Tap("button \"" + Resources.Listen_UI_Retry);
+                phone.WaitFor(Resources.General_Error_CorruptAudio);
+                Assert.Equal(FeedbackResponseEnum.Corrupt, AppDriver.LastSent<RequestListenFeedback>("api/Listen/GiveFeedback").Feedback.Response);
+                phone.Tap("button \"" + Resources.Listen_UI_Retry);
+                phone.WaitFor("sound");
             }
         }
     }
