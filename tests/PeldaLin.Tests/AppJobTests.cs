@@ -63,14 +63,14 @@ namespace PeldaLin.Tests
             phone.WaitFor(description);
         }
 
-        /// <summary>Taps the first answer of every question on the Listen page.</summary>
-        internal static void AnswerEveryQuestion(AppDriver phone)
+        /// <summary>Taps the answer at the index given (the first by default) of every question on the Listen page.</summary>
+        internal static void AnswerEveryQuestion(AppDriver phone, int choice = 0)
         {
             var lines = phone.Screen.Split('\n');
             var start = Array.FindIndex(lines, l => l.StartsWith(Resources.Listen_UI_QuestionPrompt));
             var firsts = Enumerable.Range(start + 1, lines.Length - start - 1)
                 .Where(i => lines[i].Contains("] tap: ") && !lines[i - 1].StartsWith("["))
-                .Select(i => lines[i].Substring(lines[i].IndexOf("tap: ")))
+                .Select(i => lines[i + choice].Substring(lines[i + choice].IndexOf("tap: ")))
                 .ToList();
             Assert.NotEmpty(firsts);
             firsts.ForEach(answer => phone.Tap(answer));
@@ -96,6 +96,33 @@ namespace PeldaLin.Tests
                         SubmissionData = new SubmissionData { SubmissionType = SubmissionTypeEnum.General, Phrase = phrase, Questions = { QuestionEnum.Age } }
                     });
                 }).Wait();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PELDALIN_DATA", phoneFolder);
+            }
+        }
+
+        /// <summary>Plays the voice on the Listen page, answers every question and sends the feedback.</summary>
+        internal static void Listen(AppDriver phone, string comment, int choice = 0)
+        {
+            phone.Tap("tap: ic_play_arrow_black_96");
+            phone.WaitForPrinted("audio: played");
+            AnswerEveryQuestion(phone, choice);
+            phone.Tap("editor", comment);
+            phone.Tap("button \"" + Resources.Listen_UI_Submit);
+            phone.WaitFor("button \"" + Resources.Listen_UI_Finished.Split('\n')[0]);
+        }
+
+        /// <summary>What the server holds of the user whose phone kept its data in the folder.</summary>
+        internal static UserData UserDataOf(string folder)
+        {
+            var phoneFolder = Environment.GetEnvironmentVariable("PELDALIN_DATA");
+            Environment.SetEnvironmentVariable("PELDALIN_DATA", folder);
+            try
+            {
+                var data = new DataService(Ioc.Resolve<IAnalyticsService>(), new SettingsService(), Ioc.Resolve<IAudioManager>());
+                return Task.Run(() => data.UserGetAsync()).Result;
             }
             finally
             {
@@ -349,6 +376,95 @@ namespace PeldaLin.Tests
                 Assert.Equal(FeedbackResponseEnum.Corrupt, AppDriver.LastSent<RequestListenFeedback>("api/Listen/GiveFeedback").Feedback.Response);
                 phone.Tap("button \"" + Resources.Listen_UI_Retry);
                 phone.WaitFor("sound");
+            }
+        }
+        [Fact]
+        public void Report_SendsTheReportAndTheVoiceIsNoLongerServed()
+        {
+            var api = TestServer.Start();
+            string submitter;
+            using (var first = NewPhone(api, Microphone()))
+            {
+                Submit(first, "to report");
+                submitter = first.Folder;
+            }
+            using (var phone = NewPhone(api))
+            {
+                phone.Tap("tap: ic_play_arrow_black_96");
+                phone.WaitForPrinted("audio: played");
+                phone.Tap("tap: ic_menu_black_24");
+                phone.Answer(Resources.Listen_Menu_Title, Resources.Listen_Menu_Report);
+                phone.Answer(Resources.Listen_Report_Title, "1");
+                phone.WaitFor("button \"" + Resources.Listen_UI_Finished.Split('\n')[0]);
+                Assert.Equal(FeedbackResponseEnum.Report, AppDriver.LastSent<RequestListenFeedback>("api/Listen/GiveFeedback").Feedback.Response);
+            }
+            using (var phone = NewPhone(api))
+            {
+                phone.WaitFor(Resources.Listen_Error_NoSubmissionsFound);
+            }
+            using (var phone = new AppDriver(api, submitter))
+            {
+                phone.Input("tab 2");
+                phone.WaitFor("to report | " + Resources.SubmissionResult_Status_Reported);
+            }
+        }
+
+        [Fact]
+        public void SubmissionResult_ShowsSharesAndCommentsAndRatesThem()
+        {
+            var api = TestServer.Start();
+            string submitter, firstListener, secondListener;
+            using (var phone = NewPhone(api, Microphone()))
+            {
+                Submit(phone, "results");
+                submitter = phone.Folder;
+            }
+            using (var phone = NewPhone(api))
+            {
+                Listen(phone, "great");
+                firstListener = phone.Folder;
+            }
+            using (var phone = NewPhone(api))
+            {
+                Listen(phone, "meh", choice: 1);
+                secondListener = phone.Folder;
+            }
+            using (var phone = new AppDriver(api, submitter))
+            {
+                phone.Input("tab 2");
+                phone.Tap("results | 2 " + Resources.SubmissionResult_Status_FeedbackCount);
+                phone.WaitFor("2 " + Resources.SubmissionResult_Message_InProgress);
+                // Each listener chose another answer: half each, and the later of the two leads.
+                Assert.Equal(10, Regex.Matches(phone.Screen, @"\[#####-----\] 50%").Count);
+                var age = phone.Screen.Split(QuestionManager.GetText(QuestionEnum.Age))[1].Split(QuestionManager.GetText(QuestionEnum.Attractiveness))[0];
+                Assert.EndsWith("% \n" + QuestionManager.GetAnswers(QuestionEnum.Age)[1] + "\n", age.Replace("%\n", "% \n"));
+                Assert.Contains("great", phone.Screen);
+                Assert.Contains("meh", phone.Screen);
+
+                phone.Tap("tap: ic_play_arrow_black_96");
+                phone.WaitForPrinted("audio: played");
+
+                phone.Tap("tap: ic_thumb_up_black_24");
+                var rating = AppDriver.LastSent<RequestSubmissionRateFeedback>("api/Submission/RateFeedback");
+                Assert.Equal(FeedbackResponseEnum.Like, rating.Response);
+                phone.Tap("tap: ic_thumb_down_black_24", nth: 2);
+                var sent = AppDriver.SentCount("api/Submission/RateFeedback");
+                phone.Tap("tap: ic_report_black_24");
+                phone.Answer(Resources.SubmissionResult_Report_Confirm_Title, "2");
+                Assert.Equal(sent, AppDriver.SentCount("api/Submission/RateFeedback"));
+                phone.Tap("tap: ic_report_black_24");
+                phone.Answer(Resources.SubmissionResult_Report_Confirm_Title, "1");
+                Assert.Equal(FeedbackResponseEnum.Report, AppDriver.LastSent<RequestSubmissionRateFeedback>("api/Submission/RateFeedback").Response);
+
+                var first = UserDataOf(firstListener);
+                Assert.Equal(rating.FromPublicToken, first.PublicToken);
+                Assert.Equal((0, 1), (first.FeedbackRecieved_LikedCount, first.FeedbackRecieved_ReportedCount));
+                Assert.Equal(1, UserDataOf(secondListener).FeedbackRecieved_DislikedCount);
+
+                // Without the recording saved at upload, play says so.
+                Directory.GetFiles(submitter).Where(f => Path.GetExtension(f) == "").ToList().ForEach(File.Delete);
+                phone.Tap("tap: ic_play_arrow_black_96");
+                phone.Answer(Resources.SubmissionResult_Error_NoAudioData_Title, "ok");
             }
         }
     }
