@@ -111,7 +111,6 @@ namespace PeldaLin.Tests
             AnswerEveryQuestion(phone, choice);
             phone.Tap("editor", comment);
             phone.Tap("button \"" + Resources.Listen_UI_Submit);
-            phone.WaitFor("button \"" + Resources.Listen_UI_Finished.Split('\n')[0]);
         }
 
         /// <summary>What the server holds of the user whose phone kept its data in the folder.</summary>
@@ -251,7 +250,8 @@ namespace PeldaLin.Tests
                 phone.WaitForPrinted("audio: played");
                 phone.Tap("button \"Reset\"");
                 phone.Tap("image button (ic_mic_black_24)");
-                phone.Tap("button \"Next\"", nth: 1);
+                phone.WaitFor("image button (ic_play_arrow_black_24)");
+                phone.Tap("button \"Next\"");
 
                 // The subtype's five questions come chosen; one to five may go.
                 phone.WaitFor("Resonance");
@@ -465,6 +465,56 @@ namespace PeldaLin.Tests
                 Directory.GetFiles(submitter).Where(f => Path.GetExtension(f) == "").ToList().ForEach(File.Delete);
                 phone.Tap("tap: ic_play_arrow_black_96");
                 phone.Answer(Resources.SubmissionResult_Error_NoAudioData_Title, "ok");
+            }
+        }
+        [Fact]
+        public void Settings_RatesMailsAndDeletesTheAccount()
+        {
+            using (var phone = NewPhone())
+            {
+                phone.Input("tab 2");
+                phone.Tap("tap: ic_settings_black_24");
+                phone.Tap("button \"" + Resources.Settings_UI_Actions_RateApp);
+                phone.WaitForPrinted("[store] open review page of com.TelsaRen.PeldaLin");
+                phone.Tap("button \"" + Resources.Settings_UI_Actions_Email);
+                phone.WaitForPrinted("Public Token: " + Xamarin.Essentials.Preferences.Get("PublicToken", "?"));
+                Assert.Contains("App Version: " + Xamarin.Essentials.AppInfo.VersionString, phone.Printed);
+                Assert.Contains("Device Model: " + Xamarin.Essentials.DeviceInfo.Model, phone.Printed);
+
+                phone.Tap("button \"" + Resources.Settings_UI_DeleteAccount_Action);
+                phone.Answer(Resources.Settings_DeleteAccount_Confirm_Title, "2");
+                Assert.False(phone.Phone.HasDialog);
+                var deletes = AppDriver.SentCount("api/User/DeleteAccount");
+                phone.Tap("button \"" + Resources.Settings_UI_DeleteAccount_Action);
+                phone.Answer(Resources.Settings_DeleteAccount_Confirm_Title, "1");
+                phone.Answer(Resources.Settings_DeleteAccount_Success_Title, "ok");
+                Assert.Equal(deletes + 1, AppDriver.SentCount("api/User/DeleteAccount"));
+
+                // The account is gone: deleting again fails on the server, and loads fail.
+                phone.Tap("button \"" + Resources.Settings_UI_DeleteAccount_Action);
+                phone.Answer(Resources.Settings_DeleteAccount_Confirm_Title, "1");
+                phone.Answer(Resources.Settings_DeleteAccount_Error_Title, "ok");
+                phone.Input("back");
+                phone.Input("tab 1");
+                phone.WaitFor("Account Deleted");
+            }
+        }
+
+        [Fact]
+        public void ReviewPrompt_ShowsAfterFeedbackOnceEnoughDaysAndEvents()
+        {
+            var api = TestServer.Start();
+            using (var phone = NewPhone(api, Microphone())) Submit(phone, "for review");
+            using (var phone = NewPhone(api))
+            {
+                Xamarin.Essentials.Preferences.Set(ReviewService.SETTING_VERSION, Xamarin.Essentials.AppInfo.VersionString);
+                Xamarin.Essentials.Preferences.Set(ReviewService.SETTING_LASTOPENDATE, DateTime.UtcNow.AddDays(-1));
+                Xamarin.Essentials.Preferences.Set(ReviewService.SETTING_UNIQUEDAYCOUNT, ReviewService.THRESHOLD_UNIQUEDAYCOUNT - 1);
+                Xamarin.Essentials.Preferences.Set(ReviewService.SETTING_EVENTCOUNT, ReviewService.THRESHOLD_EVENTCOUNT);
+                Listen(phone, "thanks");
+                phone.Answer(Resources.Review_Prompt_Title, "1");
+                phone.WaitForPrinted("[store] open review page of com.TelsaRen.PeldaLin");
+                phone.WaitFor("button \"" + Resources.Listen_UI_Finished.Split('\n')[0]);
             }
         }
     }
