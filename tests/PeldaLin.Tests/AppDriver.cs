@@ -22,11 +22,8 @@ namespace PeldaLin.Tests
     {
         public static string Start(params string[] args)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var url = $"http://127.0.0.1:{port}";
+            var url = Down();
+            int port = new Uri(url).Port;
             var main = typeof(PeldaLin.Server.Store).Assembly.EntryPoint;
             new Thread(() => main.Invoke(null, new object[] { new[] { "--urls", url }.Concat(args).ToArray() })) { IsBackground = true }.Start();
             var watch = Stopwatch.StartNew();

@@ -82,20 +82,30 @@ namespace PeldaLin.Tests
         /// </summary>
         internal static void UploadFromAnotherUser(byte[] audio, string phrase)
         {
+            AsUser(Directory.CreateTempSubdirectory("user").FullName, async data =>
+            {
+                await data.UserGetAsync();
+                await data.SubmissionUploadAsync(new RequestSubmissionUpload
+                {
+                    AudioDataMP4 = audio,
+                    SubmissionData = new SubmissionData { SubmissionType = SubmissionTypeEnum.General, Phrase = phrase, Questions = { QuestionEnum.Age } }
+                });
+                return true;
+            });
+        }
+
+        /// <summary>
+        /// Runs the work through a DataService of its own for the user whose app data is in the
+        /// folder, then gives the phone its folder back.
+        /// </summary>
+        static T AsUser<T>(string folder, Func<DataService, Task<T>> work)
+        {
             var phoneFolder = Environment.GetEnvironmentVariable("PELDALIN_DATA");
-            Environment.SetEnvironmentVariable("PELDALIN_DATA", Directory.CreateTempSubdirectory("user").FullName);
+            Environment.SetEnvironmentVariable("PELDALIN_DATA", folder);
             try
             {
                 var data = new DataService(Ioc.Resolve<IAnalyticsService>(), new SettingsService(), Ioc.Resolve<IAudioManager>());
-                Task.Run(async () =>
-                {
-                    await data.UserGetAsync();
-                    await data.SubmissionUploadAsync(new RequestSubmissionUpload
-                    {
-                        AudioDataMP4 = audio,
-                        SubmissionData = new SubmissionData { SubmissionType = SubmissionTypeEnum.General, Phrase = phrase, Questions = { QuestionEnum.Age } }
-                    });
-                }).Wait();
+                return Task.Run(() => work(data)).Result;
             }
             finally
             {
@@ -114,20 +124,7 @@ namespace PeldaLin.Tests
         }
 
         /// <summary>What the server holds of the user whose phone kept its data in the folder.</summary>
-        internal static UserData UserDataOf(string folder)
-        {
-            var phoneFolder = Environment.GetEnvironmentVariable("PELDALIN_DATA");
-            Environment.SetEnvironmentVariable("PELDALIN_DATA", folder);
-            try
-            {
-                var data = new DataService(Ioc.Resolve<IAnalyticsService>(), new SettingsService(), Ioc.Resolve<IAudioManager>());
-                return Task.Run(() => data.UserGetAsync()).Result;
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("PELDALIN_DATA", phoneFolder);
-            }
-        }
+        internal static UserData UserDataOf(string folder) => AsUser(folder, data => data.UserGetAsync());
 
         static int Played(AppDriver phone) => Regex.Matches(phone.Printed, "audio: playing").Count;
 
