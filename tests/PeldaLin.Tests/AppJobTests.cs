@@ -423,18 +423,19 @@ namespace PeldaLin.Tests
             }
             using (var phone = NewPhone(api))
             {
-                Listen(phone, "meh", choice: 1);
+                Listen(phone, "meh", choice: 3);
                 secondListener = phone.Folder;
             }
             using (var phone = new AppDriver(api, submitter))
             {
                 phone.Input("tab 2");
-                phone.Tap("results | 2 " + Resources.SubmissionResult_Status_FeedbackCount);
+                phone.Tap("results | " + string.Format(Resources.SubmissionResult_Status_FeedbackCount, 2));
                 phone.WaitFor("2 " + Resources.SubmissionResult_Message_InProgress);
-                // Each listener chose another answer: half each, and the later of the two leads.
+                // Each listener chose another answer: half each, and the later of the two leads,
+                // on its own row though an answer before it holds commas.
                 Assert.Equal(10, Regex.Matches(phone.Screen, @"\[#####-----\] 50%").Count);
-                var age = phone.Screen.Split(QuestionManager.GetText(QuestionEnum.Age))[1].Split(QuestionManager.GetText(QuestionEnum.Attractiveness))[0];
-                Assert.EndsWith("% \n" + QuestionManager.GetAnswers(QuestionEnum.Age)[1] + "\n", age.Replace("%\n", "% \n"));
+                var overall = QuestionManager.GetAnswers(QuestionEnum.Overall);
+                Assert.Contains($"{overall[3]}\n[#####-----] 50%\n{overall[4]}\n[----------] 0%\n{overall[3]}\n", phone.Screen);
                 Assert.Contains("great", phone.Screen);
                 Assert.Contains("meh", phone.Screen);
 

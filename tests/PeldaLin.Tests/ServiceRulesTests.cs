@@ -80,18 +80,21 @@ namespace PeldaLin.Tests
             try
             {
                 var fileID = Guid.NewGuid().ToString();
-                QuestionManager.Populate(fileID, new[] { QuestionEnum.Age, QuestionEnum.Overall });
+                QuestionManager.Populate(fileID, new[] { QuestionEnum.Age, QuestionEnum.Overall, QuestionEnum.StreetSinger });
                 var file = Path.Combine(FileSystem.AppDataDirectory, fileID + ".questions");
-                Assert.Contains($"{fileID}-Age-text:{QuestionManager.GetText(QuestionEnum.Age)}", File.ReadAllLines(file));
 
                 // Loading another file drops the first from memory; the saved wording then comes
                 // back from its file, not from the current resources.
                 QuestionManager.Populate(Guid.NewGuid().ToString(), new[] { QuestionEnum.Age });
-                File.WriteAllText(file, $"{fileID}-Age-text:How old: then?\n{fileID}-Age-answers:Young,Old\n");
+                File.WriteAllText(file, File.ReadAllText(file).Replace($":\"{QuestionManager.GetText(QuestionEnum.Age)}\"", ":\"How old: then?\""));
 
                 Assert.Equal("How old: then?", QuestionManager.GetText(fileID, QuestionEnum.Age));
-                Assert.Equal(new[] { "Young", "Old" }, QuestionManager.GetAnswers(fileID, QuestionEnum.Age));
-                Assert.Equal("", QuestionManager.GetHelpText(fileID, QuestionEnum.Age));
+                // An answer that holds a comma and a help text that holds a line break come back whole.
+                Assert.Contains(QuestionManager.GetAnswers(QuestionEnum.Overall), answer => answer.Contains(','));
+                Assert.Equal(QuestionManager.GetAnswers(QuestionEnum.Overall), QuestionManager.GetAnswers(fileID, QuestionEnum.Overall));
+                Assert.Contains("\n", QuestionManager.GetHelpText(QuestionEnum.StreetSinger));
+                Assert.Equal(QuestionManager.GetHelpText(QuestionEnum.StreetSinger), QuestionManager.GetHelpText(fileID, QuestionEnum.StreetSinger));
+                Assert.Equal("", QuestionManager.GetHelpText(fileID, QuestionEnum.Gender));
             }
             finally
             {

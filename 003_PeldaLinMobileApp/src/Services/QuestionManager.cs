@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Newtonsoft.Json;
 using PeldaLin.Common;
 using PeldaLin.Common.Data;
 using PeldaLin.Common.Resources;
@@ -42,12 +43,12 @@ namespace PeldaLin.MobileApp.Services
             if (File.Exists(filename))
             {
                 // Each line is key:value, split at the first colon only, so values may themselves
-                // contain colons.
+                // contain colons. Values are written as JSON strings so line breaks stay on one line.
                 var lines = File.ReadAllLines(filename);
                 foreach (var line in lines)
                 {
                     var parts = line.Split(new[] { ':' }, 2);
-                    _lookup.Add(parts[0], parts[1]);
+                    _lookup.Add(parts[0], JsonConvert.DeserializeObject<string>(parts[1]));
                 }
             }
             else
@@ -58,17 +59,16 @@ namespace PeldaLin.MobileApp.Services
                     var k = $"{fileID}-{question}-text";
                     var v = GetText(question);
                     _lookup.Add(k, v);
-                    sb.AppendLine(k + ":" + v);
+                    sb.AppendLine(k + ":" + JsonConvert.ToString(v));
                     k = $"{fileID}-{question}-helptext";
                     v = GetHelpText(question);
                     _lookup.Add(k, v);
-                    sb.AppendLine(k + ":" + v);
+                    sb.AppendLine(k + ":" + JsonConvert.ToString(v));
                     k = $"{fileID}-{question}-answers";
-                    // Answers are joined with commas here and split on commas when read back, so
-                    // an answer containing a comma comes back as two.
-                    v = string.Join(",", GetAnswers(question));
+                    // Answers are kept as a JSON list, so an answer containing a comma stays whole.
+                    v = JsonConvert.SerializeObject(GetAnswers(question));
                     _lookup.Add(k, v);
-                    sb.AppendLine(k + ":" + v);
+                    sb.AppendLine(k + ":" + JsonConvert.ToString(v));
                 }
                 File.WriteAllText(filename, sb.ToString());
             }
@@ -129,12 +129,12 @@ namespace PeldaLin.MobileApp.Services
                 var key = $"{fileID}-{question}-answers";
                 if (_lookup.TryGetValue(key, out string retVal))
                 {
-                    return retVal.Split(',').ToList();
+                    return JsonConvert.DeserializeObject<List<string>>(retVal);
                 }
                 Populate(fileID);
                 if (_lookup.TryGetValue(key, out retVal))
                 {
-                    return retVal.Split(',').ToList();
+                    return JsonConvert.DeserializeObject<List<string>>(retVal);
                 }
                 return new List<string>();
             }

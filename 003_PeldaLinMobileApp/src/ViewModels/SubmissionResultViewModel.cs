@@ -43,7 +43,7 @@ namespace PeldaLin.MobileApp.ViewModels
                 ? Resources.SubmissionResult_Status_Waiting
                 : _model.Status == SumbissionStatusEnum.Reported
                 ? Resources.SubmissionResult_Status_Reported
-                : $"{_model.Feedback.Count} {Resources.SubmissionResult_Status_FeedbackCount}";
+                : string.Format(Resources.SubmissionResult_Status_FeedbackCount, _model.Feedback.Count);
 
         public string Title =>
             !string.IsNullOrWhiteSpace(_model.Description)
