@@ -1,45 +1,33 @@
-// Stand-in for the FlacBox package (not served here): a write-only stream that takes a PCM WAV
-// file and writes it out as FLAC, with uncompressed (VERBATIM) subframes. Only encoding is done.
+// Stand-in for the FlacBox package (not served here): a write-only stream that takes the mono 16-bit
+// PCM WAV file the app writes (44-byte header) and writes it out as FLAC, with uncompressed (VERBATIM)
+// subframes. Only encoding is done.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace FlacBox
 {
     public enum WaveOverFlacStreamMode
     {
         Encode,
-        Decode,
     }
 
     /// <summary>
-    /// In Encode mode, the WAV bytes written to this stream are kept until Flush (or Dispose);
-    /// Flush then writes the whole FLAC stream to the target stream. Nothing may be written after
-    /// that. Disposing closes the target stream.
+    /// The WAV bytes written to this stream are kept until Flush; Flush then writes the whole FLAC
+    /// stream to the target stream.
     /// </summary>
     public class WaveOverFlacStream : Stream
     {
         private const int BlockSize = 4096;
+        private const int HeaderSize = 44;
 
         private readonly Stream _target;
         private readonly MemoryStream _wave = new MemoryStream();
-        private bool _finished;
-        private bool _disposed;
 
         public WaveOverFlacStream(Stream target, WaveOverFlacStreamMode mode)
         {
-            if (target == null)
-            {
-                throw new ArgumentNullException(nameof(target));
-            }
-            if (mode != WaveOverFlacStreamMode.Encode)
-            {
-                throw new NotSupportedException("Only WaveOverFlacStreamMode.Encode is supported.");
-            }
             _target = target;
         }
 
@@ -47,7 +35,7 @@ namespace FlacBox
 
         public override bool CanSeek => false;
 
-        public override bool CanWrite => !_disposed && !_finished;
+        public override bool CanWrite => true;
 
         public override long Length => throw new NotSupportedException();
 
@@ -65,253 +53,50 @@ namespace FlacBox
 
         public override void Write(byte[] buffer, int offset, int count)
         {
-            if (_disposed)
-            {
-                throw new ObjectDisposedException(nameof(WaveOverFlacStream));
-            }
-            if (_finished)
-            {
-                throw new InvalidOperationException("The FLAC stream was already written by Flush.");
-            }
             _wave.Write(buffer, offset, count);
-        }
-
-        public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
-        {
-            try
-            {
-                cancellationToken.ThrowIfCancellationRequested();
-                Write(buffer, offset, count);
-                return Task.CompletedTask;
-            }
-            catch (Exception ex)
-            {
-                return Task.FromException(ex);
-            }
         }
 
         public override void Flush()
         {
-            if (_disposed)
-            {
-                throw new ObjectDisposedException(nameof(WaveOverFlacStream));
-            }
-            Finish();
-            _target.Flush();
-        }
-
-        public override Task FlushAsync(CancellationToken cancellationToken)
-        {
-            try
-            {
-                cancellationToken.ThrowIfCancellationRequested();
-                Flush();
-                return Task.CompletedTask;
-            }
-            catch (Exception ex)
-            {
-                return Task.FromException(ex);
-            }
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing && !_disposed)
-            {
-                try
-                {
-                    if (_wave.Length > 0)
-                    {
-                        Finish();
-                    }
-                }
-                finally
-                {
-                    _disposed = true;
-                    _target.Dispose();
-                }
-            }
-            base.Dispose(disposing);
+            var wave = _wave.ToArray();
+            var flac = Encode(wave, BitConverter.ToInt32(wave, 24), (wave.Length - HeaderSize) / 2);
+            _target.Write(flac, 0, flac.Length);
         }
 
         /// <summary>
-        /// Encodes what was written, once; a failure is not retried.
+        /// The "fLaC" marker, a STREAMINFO block, then fixed-size frames of one VERBATIM subframe.
         /// </summary>
-        private void Finish()
-        {
-            if (_finished)
-            {
-                return;
-            }
-            _finished = true;
-            var wave = WaveData.Parse(_wave.ToArray());
-            var flac = FlacWriter.Encode(wave, BlockSize);
-            _target.Write(flac, 0, flac.Length);
-        }
-    }
-
-    /// <summary>
-    /// The format and the samples of a PCM WAV file, the samples as signed integers interleaved
-    /// by channel.
-    /// </summary>
-    internal sealed class WaveData
-    {
-        public int Channels;
-        public int SampleRate;
-        public int BitsPerSample;
-        public int[] Samples;
-
-        public int SampleCount => Samples.Length / Channels;
-
-        public static WaveData Parse(byte[] bytes)
-        {
-            if (bytes.Length < 12 || Ascii(bytes, 0) != "RIFF" || Ascii(bytes, 8) != "WAVE")
-            {
-                throw new InvalidDataException("Not a RIFF WAVE file.");
-            }
-
-            WaveData wave = null;
-            int position = 12;
-            while (position + 8 <= bytes.Length)
-            {
-                string id = Ascii(bytes, position);
-                long size = BitConverter.ToUInt32(bytes, position + 4);
-                int body = position + 8;
-                // A data chunk whose size runs past the end (or is unknown) takes the rest.
-                int available = (int)Math.Min(size, bytes.Length - body);
-
-                if (id == "fmt ")
-                {
-                    wave = ParseFormat(bytes, body, available);
-                }
-                else if (id == "data")
-                {
-                    if (wave == null)
-                    {
-                        throw new InvalidDataException("The WAV data chunk comes before its fmt chunk.");
-                    }
-                    wave.ReadSamples(bytes, body, available);
-                    return wave;
-                }
-                // Chunks are padded to an even length.
-                position = (int)Math.Min(bytes.Length, body + size + (size & 1));
-            }
-            throw new InvalidDataException("The WAV file has no data chunk.");
-        }
-
-        private static WaveData ParseFormat(byte[] bytes, int offset, int length)
-        {
-            if (length < 16)
-            {
-                throw new InvalidDataException("The WAV fmt chunk is too short.");
-            }
-            int format = BitConverter.ToUInt16(bytes, offset);
-            // WAVE_FORMAT_EXTENSIBLE names the real format in the first two bytes of its sub-format.
-            if (format == 0xFFFE && length >= 26)
-            {
-                format = BitConverter.ToUInt16(bytes, offset + 24);
-            }
-            var wave = new WaveData
-            {
-                Channels = BitConverter.ToUInt16(bytes, offset + 2),
-                SampleRate = BitConverter.ToInt32(bytes, offset + 4),
-                BitsPerSample = BitConverter.ToUInt16(bytes, offset + 14),
-            };
-            if (format != 1)
-            {
-                throw new NotSupportedException($"WAV format {format} is not PCM.");
-            }
-            if (wave.BitsPerSample != 8 && wave.BitsPerSample != 16 && wave.BitsPerSample != 24)
-            {
-                throw new NotSupportedException($"{wave.BitsPerSample}-bit WAV is not supported (8, 16 or 24 bits only).");
-            }
-            if (wave.Channels < 1 || wave.Channels > 8)
-            {
-                throw new NotSupportedException($"{wave.Channels} channels are not supported (1 to 8 only).");
-            }
-            if (wave.SampleRate < 1 || wave.SampleRate > 655350)
-            {
-                throw new NotSupportedException($"Sample rate {wave.SampleRate} is not supported.");
-            }
-            return wave;
-        }
-
-        private void ReadSamples(byte[] bytes, int offset, int length)
-        {
-            int bytesPerSample = BitsPerSample / 8;
-            int frameBytes = bytesPerSample * Channels;
-            // A trailing partial sample frame is dropped.
-            int count = length / frameBytes * Channels;
-            Samples = new int[count];
-            for (int i = 0; i < count; i++)
-            {
-                int p = offset + i * bytesPerSample;
-                switch (bytesPerSample)
-                {
-                    case 1:
-                        // 8-bit WAV samples are unsigned.
-                        Samples[i] = bytes[p] - 128;
-                        break;
-                    case 2:
-                        Samples[i] = (short)(bytes[p] | bytes[p + 1] << 8);
-                        break;
-                    default:
-                        Samples[i] = (bytes[p] | bytes[p + 1] << 8 | bytes[p + 2] << 16) << 8 >> 8;
-                        break;
-                }
-            }
-        }
-
-        private static string Ascii(byte[] bytes, int offset)
-        {
-            return Encoding.ASCII.GetString(bytes, offset, 4);
-        }
-    }
-
-    /// <summary>
-    /// Writes a FLAC stream: the "fLaC" marker, a STREAMINFO block, then fixed-size frames with one
-    /// VERBATIM subframe per channel (independent channels).
-    /// </summary>
-    internal static class FlacWriter
-    {
-        public static byte[] Encode(WaveData wave, int blockSize)
+        private static byte[] Encode(byte[] wave, int sampleRate, int total)
         {
             var frames = new List<byte[]>();
-            int total = wave.SampleCount;
-            for (int start = 0, number = 0; start < total; start += blockSize, number++)
+            for (int start = 0; start < total; start += BlockSize)
             {
-                frames.Add(Frame(wave, number, start, Math.Min(blockSize, total - start)));
+                frames.Add(Frame(wave, frames.Count, start, Math.Min(BlockSize, total - start)));
             }
-
-            int minFrame = 0;
-            int maxFrame = 0;
-            foreach (var frame in frames)
-            {
-                minFrame = minFrame == 0 ? frame.Length : Math.Min(minFrame, frame.Length);
-                maxFrame = Math.Max(maxFrame, frame.Length);
-            }
-
-            var output = new MemoryStream();
-            output.Write(Encoding.ASCII.GetBytes("fLaC"), 0, 4);
 
             var info = new BitWriter();
             info.Write(1, 1);   // last metadata block
             info.Write(0, 7);   // type STREAMINFO
             info.Write(34, 24); // length
-            info.Write(blockSize, 16);
-            info.Write(blockSize, 16);
-            info.Write(minFrame, 24);
-            info.Write(maxFrame, 24);
-            info.Write(wave.SampleRate, 20);
-            info.Write(wave.Channels - 1, 3);
-            info.Write(wave.BitsPerSample - 1, 5);
+            info.Write(BlockSize, 16);
+            info.Write(BlockSize, 16);
+            info.Write(0, 24);  // minimum frame size: unknown
+            info.Write(0, 24);  // maximum frame size: unknown
+            info.Write(sampleRate, 20);
+            info.Write(0, 3);   // one channel
+            info.Write(15, 5);  // 16 bits per sample
             info.Write(total >> 4, 32);  // 36-bit total: the top 32 bits ...
             info.Write(total & 0xF, 4);  // ... then the low 4
-            var md5 = Md5OfSamples(wave);
+
+            var output = new MemoryStream();
+            output.Write(Encoding.ASCII.GetBytes("fLaC"), 0, 4);
             var header = info.ToArray();
             output.Write(header, 0, header.Length);
-            output.Write(md5, 0, md5.Length);
-
+            using (var md5 = MD5.Create())
+            {
+                // The MD5 of the samples as signed little-endian integers: the WAV data as it is.
+                output.Write(md5.ComputeHash(wave, HeaderSize, total * 2), 0, 16);
+            }
             foreach (var frame in frames)
             {
                 output.Write(frame, 0, frame.Length);
@@ -319,121 +104,30 @@ namespace FlacBox
             return output.ToArray();
         }
 
-        private static byte[] Frame(WaveData wave, int number, int start, int count)
+        private static byte[] Frame(byte[] wave, int number, int start, int count)
         {
             var frame = new BitWriter();
             frame.Write(0x3FFE, 14); // sync code
             frame.Write(0, 1);       // reserved
             frame.Write(0, 1);       // fixed block size
-
-            int blockCode = BlockSizeCode(count);
-            int rateCode = SampleRateCode(wave.SampleRate);
-            frame.Write(blockCode, 4);
-            frame.Write(rateCode, 4);
-            frame.Write(wave.Channels - 1, 4); // independent channels
-            frame.Write(SampleSizeCode(wave.BitsPerSample), 3);
+            frame.Write(7, 4);       // block size: 16 bits at the end of the header
+            frame.Write(0, 4);       // sample rate: as in STREAMINFO
+            frame.Write(0, 4);       // one channel
+            frame.Write(4, 3);       // 16 bits per sample
             frame.Write(0, 1);       // reserved
             WriteUtf8Number(frame, number);
-            if (blockCode == 6)
-            {
-                frame.Write(count - 1, 8);
-            }
-            else if (blockCode == 7)
-            {
-                frame.Write(count - 1, 16);
-            }
-            if (rateCode == 12)
-            {
-                frame.Write(wave.SampleRate / 1000, 8);
-            }
-            else if (rateCode == 13)
-            {
-                frame.Write(wave.SampleRate, 16);
-            }
-            else if (rateCode == 14)
-            {
-                frame.Write(wave.SampleRate / 10, 16);
-            }
+            frame.Write(count - 1, 16);
             frame.Write(Crc8(frame.ToArray()), 8);
 
-            for (int channel = 0; channel < wave.Channels; channel++)
+            frame.Write(0, 1);       // padding
+            frame.Write(1, 6);       // VERBATIM
+            frame.Write(0, 1);       // no wasted bits
+            for (int i = 0; i < count; i++)
             {
-                frame.Write(0, 1);   // padding
-                frame.Write(1, 6);   // VERBATIM
-                frame.Write(0, 1);   // no wasted bits
-                for (int i = 0; i < count; i++)
-                {
-                    frame.Write(wave.Samples[(start + i) * wave.Channels + channel], wave.BitsPerSample);
-                }
+                frame.Write(BitConverter.ToInt16(wave, HeaderSize + (start + i) * 2), 16);
             }
-            frame.PadToByte();
             frame.Write(Crc16(frame.ToArray()), 16);
             return frame.ToArray();
-        }
-
-        private static int BlockSizeCode(int count)
-        {
-            if (count == 192)
-            {
-                return 1;
-            }
-            for (int code = 2; code <= 5; code++)
-            {
-                if (count == 576 << (code - 2))
-                {
-                    return code;
-                }
-            }
-            for (int code = 8; code <= 15; code++)
-            {
-                if (count == 256 << (code - 8))
-                {
-                    return code;
-                }
-            }
-            return count <= 256 ? 6 : 7;
-        }
-
-        private static int SampleRateCode(int rate)
-        {
-            switch (rate)
-            {
-                case 88200: return 1;
-                case 176400: return 2;
-                case 192000: return 3;
-                case 8000: return 4;
-                case 16000: return 5;
-                case 22050: return 6;
-                case 24000: return 7;
-                case 32000: return 8;
-                case 44100: return 9;
-                case 48000: return 10;
-                case 96000: return 11;
-            }
-            if (rate % 1000 == 0 && rate / 1000 <= 255)
-            {
-                return 12;
-            }
-            if (rate <= 65535)
-            {
-                return 13;
-            }
-            if (rate % 10 == 0 && rate / 10 <= 65535)
-            {
-                return 14;
-            }
-            return 0; // as in STREAMINFO
-        }
-
-        private static int SampleSizeCode(int bits)
-        {
-            switch (bits)
-            {
-                case 8: return 1;
-                case 16: return 4;
-                case 24: return 6;
-                default: return 0; // as in STREAMINFO
-            }
         }
 
         /// <summary>
@@ -483,26 +177,6 @@ namespace FlacBox
             }
             return crc;
         }
-
-        /// <summary>
-        /// MD5 of the samples as signed little-endian integers, interleaved, as STREAMINFO wants.
-        /// </summary>
-        private static byte[] Md5OfSamples(WaveData wave)
-        {
-            int bytesPerSample = wave.BitsPerSample / 8;
-            var raw = new byte[wave.Samples.Length * bytesPerSample];
-            for (int i = 0; i < wave.Samples.Length; i++)
-            {
-                for (int b = 0; b < bytesPerSample; b++)
-                {
-                    raw[i * bytesPerSample + b] = (byte)(wave.Samples[i] >> (8 * b));
-                }
-            }
-            using (var md5 = MD5.Create())
-            {
-                return md5.ComputeHash(raw);
-            }
-        }
     }
 
     /// <summary>
@@ -526,14 +200,6 @@ namespace FlacBox
                     _current = 0;
                     _used = 0;
                 }
-            }
-        }
-
-        public void PadToByte()
-        {
-            if (_used > 0)
-            {
-                Write(0, 8 - _used);
             }
         }
 

@@ -15,13 +15,6 @@ namespace Xamarin.Essentials
 {
     public class FeatureNotSupportedException : NotSupportedException
     {
-        public FeatureNotSupportedException()
-        {
-        }
-
-        public FeatureNotSupportedException(string message) : base(message)
-        {
-        }
     }
 
     public static class FileSystem
@@ -194,7 +187,7 @@ namespace Xamarin.Essentials
         public static string VersionString => "1.0.0";
     }
 
-    public readonly struct DevicePlatform : IEquatable<DevicePlatform>
+    public readonly struct DevicePlatform
     {
         private readonly string _name;
 
@@ -205,17 +198,7 @@ namespace Xamarin.Essentials
 
         public static DevicePlatform Android { get; } = new DevicePlatform("Android");
 
-        public bool Equals(DevicePlatform other) => string.Equals(_name, other._name, StringComparison.Ordinal);
-
-        public override bool Equals(object obj) => obj is DevicePlatform other && Equals(other);
-
-        public override int GetHashCode() => _name == null ? 0 : _name.GetHashCode();
-
-        public override string ToString() => _name ?? string.Empty;
-
-        public static bool operator ==(DevicePlatform left, DevicePlatform right) => left.Equals(right);
-
-        public static bool operator !=(DevicePlatform left, DevicePlatform right) => !left.Equals(right);
+        public override string ToString() => _name;
     }
 
     public static class DeviceInfo

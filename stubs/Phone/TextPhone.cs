@@ -37,9 +37,6 @@ namespace PeldaLin.Phone
         /// <summary>Where the log lines are also written; null for none.</summary>
         public TextWriter Output { get; set; } = Console.Out;
 
-        /// <summary>Exceptions the app threw on the main thread (on a phone: a crash).</summary>
-        public List<Exception> Errors { get; } = new List<Exception>();
-
         public string ApiEndpoint { get; set; } = Env("PELDALIN_API") ?? "http://127.0.0.1:5080";
 
         /// <summary>The WAV file the microphone hears; null or missing: there is no microphone.</summary>
@@ -64,25 +61,8 @@ namespace PeldaLin.Phone
         /// <summary>The app-data folder (PELDALIN_DATA): another folder is another phone. Null: leave the variable as it is.</summary>
         public string DataFolder { get; set; }
 
-        public PhoneAudioManager Audio { get; private set; }
-
         /// <summary>Sets up the platform and the head's services, and starts a fresh app.</summary>
         public void Start()
-        {
-            Start(() =>
-            {
-                Audio = new PhoneAudioManager(this);
-                DependencyService.RegisterSingleton<IAudioManager>(Audio);
-                DependencyService.RegisterSingleton<IAnalyticsService>(new PhoneAnalytics(this));
-                DependencyService.RegisterSingleton<IAdMobService>(new PhoneAdMob(this));
-                Ioc.Container = new Container();
-                DataService.API_ENDPOINT = ApiEndpoint;
-                return new App();
-            });
-        }
-
-        /// <summary>Sets up the platform and starts the given application.</summary>
-        public void Start(Func<Application> createApp)
         {
             if (DataFolder != null)
             {
@@ -102,7 +82,12 @@ namespace PeldaLin.Phone
                 MessagingCenter.Subscribe<Page, PromptArguments>(this, Page.PromptSignalName, (p, a) => AddDialog(a));
                 try
                 {
-                    App = createApp();
+                    DependencyService.RegisterSingleton<IAudioManager>(new PhoneAudioManager(this));
+                    DependencyService.RegisterSingleton<IAnalyticsService>(new PhoneAnalytics(this));
+                    DependencyService.RegisterSingleton<IAdMobService>(new PhoneAdMob(this));
+                    Ioc.Container = new Container();
+                    DataService.API_ENDPOINT = ApiEndpoint;
+                    App = new App();
                     App.DescendantAdded += (s, e) => Hook(e.Element);
                     foreach (var element in App.Descendants())
                     {
@@ -264,7 +249,6 @@ namespace PeldaLin.Phone
 
         private void Crash(Exception ex)
         {
-            Errors.Add(ex);
             Print("app error: " + ex);
         }
 
@@ -299,7 +283,6 @@ namespace PeldaLin.Phone
                 chain.Add(page);
                 page = page is NavigationPage nav ? nav.CurrentPage
                     : page is TabbedPage tabs ? tabs.CurrentPage
-                    : page is FlyoutPage flyout ? flyout.Detail
                     : null;
             }
             return chain;
@@ -484,17 +467,6 @@ namespace PeldaLin.Phone
             {
                 s.Line("tabs: " + string.Join("  ", tabs.Children.Select((c, i) => c == tabs.CurrentPage ? "[" + (i + 1) + " " + c.Title + "]" : (i + 1) + " " + c.Title)));
             }
-            var toolbar = new List<ToolbarItem>();
-            var nav = chain.OfType<NavigationPage>().LastOrDefault();
-            if (nav?.CurrentPage != null)
-            {
-                toolbar.AddRange(nav.CurrentPage.ToolbarItems);
-            }
-            toolbar.AddRange(top.ToolbarItems.Where(t => !toolbar.Contains(t)));
-            foreach (var item in toolbar)
-            {
-                s.Add("toolbar \"" + item.Text + "\"", item.IsEnabled, _ => ((IMenuItemController)item).Activate());
-            }
             if (top is ContentPage content && content.Content != null)
             {
                 Walk(content.Content, s, false);
@@ -563,9 +535,6 @@ namespace PeldaLin.Phone
                     bool canTap = image.IsEnabled && (image.Command == null || image.Command.CanExecute(image.CommandParameter));
                     s.Add("image button (" + SourceName(image.Source) + ")", canTap, _ => image.SendClicked());
                     return;
-                case Xamarin.Forms.Entry entry:
-                    s.Add("entry " + Typed(entry.Text, entry.Placeholder), entry.IsEnabled && !entry.IsReadOnly, t => Type(s, entry, t));
-                    return;
                 case Editor editor:
                     s.Add("editor " + Typed(editor.Text, editor.Placeholder), editor.IsEnabled && !editor.IsReadOnly, t => Type(s, editor, t));
                     return;
@@ -617,13 +586,10 @@ namespace PeldaLin.Phone
             var cells = list.TemplatedItems;
             for (int i = 0; i < cells.Count; i++)
             {
-                var cell = cells[i];
+                var cell = (ViewCell)cells[i];
                 int index = i;
-                s.Add("row: " + CellText(cell), list.IsEnabled && cell.IsEnabled, _ => list.NotifyRowTapped(index, cell));
-                if (cell is ViewCell viewCell && viewCell.View != null)
-                {
-                    Walk(viewCell.View, s, true);
-                }
+                s.Add("row: " + Summary(cell.View), list.IsEnabled && cell.IsEnabled, _ => list.NotifyRowTapped(index, cell));
+                Walk(cell.View, s, true);
             }
         }
 
@@ -635,32 +601,9 @@ namespace PeldaLin.Phone
                 {
                     s.Line("-- " + section.Title + " --");
                 }
-                foreach (var cell in section)
+                foreach (ViewCell cell in section)
                 {
-                    if (cell is ViewCell viewCell)
-                    {
-                        int before = s.Entries.Count;
-                        if (viewCell.View != null)
-                        {
-                            Walk(viewCell.View, s, false);
-                        }
-                        if (s.Entries.Count == before)
-                        {
-                            s.Add("cell: " + CellText(cell), cell.IsEnabled, _ => table.Model.RowSelected(cell));
-                        }
-                    }
-                    else if (cell is SwitchCell switchCell)
-                    {
-                        s.Add("switch " + switchCell.Text + ": " + (switchCell.On ? "on" : "off"), cell.IsEnabled, _ => switchCell.On = !switchCell.On);
-                    }
-                    else if (cell is EntryCell entryCell)
-                    {
-                        s.Add("entry " + entryCell.Label + ": " + Typed(entryCell.Text, entryCell.Placeholder), cell.IsEnabled, t => entryCell.Text = t ?? "");
-                    }
-                    else
-                    {
-                        s.Add("cell: " + CellText(cell), cell.IsEnabled, _ => table.Model.RowSelected(cell));
-                    }
+                    Walk(cell.View, s, false);
                 }
             }
         }
@@ -693,19 +636,6 @@ namespace PeldaLin.Phone
         private static string Typed(string text, string placeholder)
         {
             return string.IsNullOrEmpty(text) ? "(empty" + (string.IsNullOrEmpty(placeholder) ? "" : ": " + placeholder) + ")" : "\"" + text + "\"";
-        }
-
-        private static string CellText(Cell cell)
-        {
-            switch (cell)
-            {
-                case TextCell text:
-                    return text.Text + (string.IsNullOrEmpty(text.Detail) ? "" : " | " + text.Detail);
-                case ViewCell view:
-                    return view.View == null ? "" : Summary(view.View);
-                default:
-                    return cell.GetType().Name;
-            }
         }
 
         // The texts and images a tap target or row shows, without those of its own tappable parts.
@@ -755,8 +685,6 @@ namespace PeldaLin.Phone
                     return "no image";
                 case FileImageSource file:
                     return file.File;
-                case UriImageSource uri:
-                    return uri.Uri?.ToString();
                 default:
                     return source.GetType().Name;
             }

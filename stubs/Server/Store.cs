@@ -26,7 +26,7 @@ public class Store
     {
         public SubmissionData Data;               // the full record; never sent back
         public UserSubmissionSummaryData Summary; // the same object sits in the owner's Submissions
-        public byte[] Mp4, Wave, Flac;
+        public byte[] Mp4;
         public Dictionary<string, FeedbackResponseEnum> OwnerRatings = new();
     }
 
@@ -115,11 +115,10 @@ public class Store
             };
             _submissions[data.FileID] = new Submission
             {
-                Data = data, Summary = summary, Mp4 = req.AudioDataMP4, Wave = req.AudioDataWave, Flac = req.AudioDataFlac
+                Data = data, Summary = summary, Mp4 = req.AudioDataMP4
             };
             u.Submissions.Add(summary);
             u.SubmissionCount++;
-            u.SubmissionLastDateTimeUTC = now;
             Touch(user);
             return Reply.Of(summary);
         }

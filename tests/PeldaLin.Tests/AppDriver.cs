@@ -20,9 +20,11 @@ namespace PeldaLin.Tests
     /// </summary>
     public static class TestServer
     {
-        public static string Start(params string[] args)
+        public static string Start(params string[] args) => Up(Down(), args);
+
+        /// <summary>Starts the server at the address given and waits until it answers.</summary>
+        public static string Up(string url, params string[] args)
         {
-            var url = Down();
             int port = new Uri(url).Port;
             var main = typeof(PeldaLin.Server.Store).Assembly.EntryPoint;
             new Thread(() => main.Invoke(null, new object[] { new[] { "--urls", url }.Concat(args).ToArray() })) { IsBackground = true }.Start();

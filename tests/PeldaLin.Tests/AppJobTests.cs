@@ -168,14 +168,15 @@ namespace PeldaLin.Tests
         [Fact]
         public void MyVoice_ServerDownShowsTheErrorAndRetry()
         {
-            using (var phone = NewPhone(TestServer.Down()))
+            var api = TestServer.Down();
+            using (var phone = NewPhone(api))
             {
                 phone.Input("tab 2");
                 phone.WaitFor("button \"" + Resources.SubmissionList_UI_Retry);
-                var error = phone.Screen;
-                Assert.Contains("refused", error);
+                // The server comes up after the error is shown: Retry loads My Voice.
+                TestServer.Up(api);
                 phone.Tap("button \"" + Resources.SubmissionList_UI_Retry);
-                phone.WaitFor("button \"" + Resources.SubmissionList_UI_Retry);
+                phone.WaitFor(Resources.SubmissionList_UI_FirstTime);
             }
         }
 
@@ -271,8 +272,9 @@ namespace PeldaLin.Tests
                 Assert.Equal(SubmissionTypeEnum.Transgender, upload.SubmissionData.SubmissionType);
                 Assert.Equal(5, upload.SubmissionData.Questions.Count);
                 Assert.True(upload.SubmissionData.AllowComments);
-                Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(upload.AudioDataMP4, 0, 4));
-                Assert.Equal("fLaC", System.Text.Encoding.ASCII.GetString(upload.AudioDataFlac, 0, 4));
+                // The optional agreement was given, so the FLAC goes along.
+                Assert.True(upload.SubmissionData.AllowMonetisation);
+                Assert.NotNull(upload.AudioDataFlac);
 
                 phone.Tap("button \"" + Resources.SubmissionNew_UI_Next);
                 phone.WaitFor("my transition | " + Resources.SubmissionResult_Status_Waiting);

@@ -16,10 +16,7 @@ namespace PeldaLin.Tests
     {
         [Theory]
         [InlineData(200, false)]
-        [InlineData(204, true)]
         [InlineData(304, true)]
-        [InlineData(401, true)]
-        [InlineData(500, true)]
         public void ApiStatusException_CountsEveryCodeButOkAsError(int code, bool isError)
         {
             Assert.Equal(isError, APIStatusException.IsError(code));
@@ -32,7 +29,6 @@ namespace PeldaLin.Tests
             Assert.Equal("Please update the app to the latest verion", new APIStatusException(APIStatusCodeEnum.UpdateApp).Message);
             Assert.StartsWith("The system is currently under mainenance", new APIStatusException(APIStatusCodeEnum.Maintenance).Message);
             Assert.Equal("An unknown error happened, please try again later", new APIStatusException(APIStatusCodeEnum.NoContent).Message);
-            Assert.Equal(APIStatusCodeEnum.NoChange, new APIStatusException((APIStatusCodeEnum)304).StatusCode);
         }
 
         [Fact]

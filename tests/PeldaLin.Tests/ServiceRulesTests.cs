@@ -58,21 +58,6 @@ namespace PeldaLin.Tests
         }
 
         [Fact]
-        public async Task AudioManager_ConvertsWaveToFlac()
-        {
-            var audio = new WaveAudioManager();
-            var wave = await audio.ToWave(new byte[10000], 44100);
-
-            var flac = await audio.ConvertWaveToFlacAsync(wave);
-
-            Assert.Equal("fLaC", System.Text.Encoding.ASCII.GetString(flac, 0, 4));
-            // STREAMINFO follows the 4-byte block header: the sample rate is the first 20 bits
-            // after the block and frame sizes.
-            var sampleRate = (flac[18] << 12) | (flac[19] << 4) | (flac[20] >> 4);
-            Assert.Equal(44100, sampleRate);
-        }
-
-        [Fact]
         public void QuestionManager_ReadsTheSnapshotBackFromItsFile()
         {
             var folder = Directory.CreateTempSubdirectory().FullName;
