@@ -15,8 +15,8 @@ namespace FlacBox
     }
 
     /// <summary>
-    /// The WAV bytes written to this stream are kept until Flush; Flush then writes the whole FLAC
-    /// stream to the target stream.
+    /// The WAV bytes written to this stream are kept until it is closed; closing then writes the
+    /// whole FLAC stream to the target stream, as only then is the last frame complete.
     /// </summary>
     public class WaveOverFlacStream : Stream
     {
@@ -25,6 +25,7 @@ namespace FlacBox
 
         private readonly Stream _target;
         private readonly MemoryStream _wave = new MemoryStream();
+        private bool _closed;
 
         public WaveOverFlacStream(Stream target, WaveOverFlacStreamMode mode)
         {
@@ -58,9 +59,18 @@ namespace FlacBox
 
         public override void Flush()
         {
-            var wave = _wave.ToArray();
-            var flac = Encode(wave, BitConverter.ToInt32(wave, 24), (wave.Length - HeaderSize) / 2);
-            _target.Write(flac, 0, flac.Length);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && !_closed)
+            {
+                _closed = true;
+                var wave = _wave.ToArray();
+                var flac = Encode(wave, BitConverter.ToInt32(wave, 24), (wave.Length - HeaderSize) / 2);
+                _target.Write(flac, 0, flac.Length);
+            }
+            base.Dispose(disposing);
         }
 
         /// <summary>

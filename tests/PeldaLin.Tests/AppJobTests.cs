@@ -274,7 +274,7 @@ namespace PeldaLin.Tests
                 Assert.True(upload.SubmissionData.AllowComments);
                 // The optional agreement was given, so the FLAC goes along.
                 Assert.True(upload.SubmissionData.AllowMonetisation);
-                Assert.NotNull(upload.AudioDataFlac);
+                Assert.Equal("fLaC", System.Text.Encoding.ASCII.GetString(upload.AudioDataFlac, 0, 4));
 
                 phone.Tap("button \"" + Resources.SubmissionNew_UI_Next);
                 phone.WaitFor("my transition | " + Resources.SubmissionResult_Status_Waiting);

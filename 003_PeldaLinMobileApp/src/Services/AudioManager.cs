@@ -116,9 +116,10 @@ namespace PeldaLin.MobileApp.Services
                             c = await streamIn.ReadAsync(buffer, 0, buffer.Length);
                         }
 
-                        // Flushing before ToArray pushes buffered encoder output into streamOut,
-                        // otherwise the result could be cut short.
+                        // Closing before ToArray makes the encoder write its last frame into
+                        // streamOut, otherwise the result is cut short.
                         await outputStream.FlushAsync();
+                        outputStream.Close();
 
                         return streamOut.ToArray();
                     }
