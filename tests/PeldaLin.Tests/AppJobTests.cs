@@ -327,6 +327,11 @@ namespace PeldaLin.Tests
                 AnswerEveryQuestion(phone);
                 phone.Tap(submit);
                 phone.Answer(Resources.Listen_Error_NotListened_Title, "ok");
+                // A report refused before the voice is played does not go with the later answers.
+                phone.Tap("tap: ic_menu_black_24");
+                phone.Answer(Resources.Listen_Menu_Title, Resources.Listen_Menu_Report);
+                phone.Answer(Resources.Listen_Report_Title, "1");
+                phone.Answer(Resources.Listen_Error_NotListened_Title, "ok");
 
                 phone.Phone.VolumeZero = true;
                 phone.Tap("tap: ic_play_arrow_black_96");
@@ -342,6 +347,7 @@ namespace PeldaLin.Tests
                 phone.WaitFor(finished);
                 var feedback = AppDriver.LastSent<RequestListenFeedback>("api/Listen/GiveFeedback");
                 Assert.Equal("nice voice", feedback.Feedback.Comment);
+                Assert.Equal(FeedbackResponseEnum.None, feedback.Feedback.Response);
                 Assert.All(feedback.Feedback.Questions, q => Assert.Equal(0, q.Answer));
                 // Too few days and events yet for the review prompt.
                 Assert.False(phone.Phone.HasDialog);

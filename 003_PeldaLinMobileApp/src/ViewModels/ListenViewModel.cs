@@ -470,6 +470,9 @@ namespace PeldaLin.MobileApp.ViewModels
                     // if submission fails and is retried.
                     _listenData.Feedback.Response = FeedbackResponseEnum.Report;
                     await Action_SubmitData();
+                    // A report refused because the voice has not been played is dropped, so a
+                    // later ordinary submission is not sent as a report.
+                    if (!_audioListened) _listenData.Feedback.Response = FeedbackResponseEnum.None;
                 }
             }
         });
