@@ -80,9 +80,10 @@ namespace PeldaLin.Tests
         /// Uploads a clip as a new user of the server the last phone used, through the app's own
         /// DataService, without a phone of its own.
         /// </summary>
-        internal static void UploadFromAnotherUser(byte[] audio, string phrase)
+        internal static string UploadFromAnotherUser(byte[] audio, string phrase)
         {
-            AsUser(Directory.CreateTempSubdirectory("user").FullName, async data =>
+            var folder = Directory.CreateTempSubdirectory("user").FullName;
+            AsUser(folder, async data =>
             {
                 await data.UserGetAsync();
                 await data.SubmissionUploadAsync(new RequestSubmissionUpload
@@ -92,6 +93,7 @@ namespace PeldaLin.Tests
                 });
                 return true;
             });
+            return folder;
         }
 
         /// <summary>
@@ -371,16 +373,27 @@ namespace PeldaLin.Tests
         [Fact]
         public void Listen_ReportsACorruptClipAndMovesOn()
         {
-            using (var phone = NewPhone(TestServer.Start()))
+            var api = TestServer.Start();
+            string uploader;
+            using (var phone = NewPhone(api))
             {
                 phone.WaitFor(Resources.Listen_Error_NoSubmissionsFound);
-                UploadFromAnotherUser(new byte[] { 1, 2, 3, 4 }, "broken");
+                uploader = UploadFromAnotherUser(new byte[] { 1, 2, 3, 4 }, "broken");
                 UploadFromAnotherUser(File.ReadAllBytes(Microphone()), "sound");
                 phone.Tap("button \"" + Resources.Listen_UI_Retry);
                 phone.WaitFor(Resources.General_Error_CorruptAudio);
                 Assert.Equal(FeedbackResponseEnum.Corrupt, AppDriver.LastSent<RequestListenFeedback>("api/Listen/GiveFeedback").Feedback.Response);
                 phone.Tap("button \"" + Resources.Listen_UI_Retry);
                 phone.WaitFor("sound");
+            }
+            // The corrupt report chose no answer, so the uploader's summary stays unknown.
+            using (var phone = new AppDriver(api, uploader))
+            {
+                phone.Tap(Resources.Disclaimer_UI_Agree);
+                phone.Input("tab 2");
+                phone.Tap(Resources.SubmissionResult_Status_Reported);
+                phone.WaitFor(Resources.SubmissionResult_Message_Reported);
+                Assert.Contains("[----------] 0%\n?\n", phone.Screen);
             }
         }
         [Fact]

@@ -26,7 +26,7 @@ namespace PeldaLin.MobileApp.ViewModels
         public List<SubmissionResultQuestionAnswerViewModel> Answers { get; set; }
 
         /// <summary>
-        /// Stays "?" when no feedback counts, i.e. null responses or only reports.
+        /// Stays "?" when no counted feedback chose an answer, e.g. null responses or only reports.
         /// </summary>
         public string AnswerSummary { get; set; } = "?";
 
@@ -61,8 +61,8 @@ namespace PeldaLin.MobileApp.ViewModels
                     // Example: 3 matching answers out of 4 non-report responses gives 0.75.
                     answer.Value = (double)answerValueCount / (double)answerCount;
                     // The >= comparison lets a later answer win a tie, so the summary shows the
-                    // last of the most chosen answers.
-                    if (answerValueCount >= currentMax)
+                    // last of the most chosen answers. An answer nobody chose leaves it at "?".
+                    if (answerValueCount > 0 && answerValueCount >= currentMax)
                     {
                         currentMax = answerValueCount;
                         AnswerSummary = answer.Text;
