@@ -109,7 +109,7 @@ namespace PeldaLin.MobileApp.Services
                         throw new APIStatusException((APIStatusCodeEnum)response.StatusCode);
                     }
                     response.EnsureSuccessStatusCode();
-                    if (response.Content.Headers.ContentType.MediaType == "application/bson")
+                    if (response.Content.Headers.ContentType?.MediaType == "application/bson")
                     {
                         using (var responseStream = new BsonDataReader(new MemoryStream(await response.Content.ReadAsByteArrayAsync())))
                         {
@@ -186,6 +186,8 @@ namespace PeldaLin.MobileApp.Services
                         }
                     );
             }
+            // An empty reply holds no recording, which the caller shows as none being left.
+            if (_listenData == null) throw new APIStatusException(APIStatusCodeEnum.NoContent);
             //Check audio file valid (not corrupt)
             //If not valid, pass feedback and then raise exception which moves to next file
             if (!await _audioManager.VerifyAudio(_listenData.AudioDataMP4))
