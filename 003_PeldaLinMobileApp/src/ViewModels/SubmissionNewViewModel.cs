@@ -276,7 +276,9 @@ namespace PeldaLin.MobileApp.ViewModels
                     break;
                 case StateEnum.SubmitError:
                     // Retry steps back to Disclaimer and runs the upload branch again. It reuses
-                    // the same conversion tasks, so no audio is converted twice.
+                    // the conversion tasks that did not fail, so no audio is converted twice.
+                    if (_audioDataConvertFlac.IsFaulted) _audioDataConvertFlac = _audioManager.ConvertWaveToFlacAsync(_audioData);
+                    if (_audioDataConvertMP4.IsFaulted) _audioDataConvertMP4 = _audioManager.ConvertWaveToMP4Async(_audioData);
                     _state = StateEnum.Disclaimer;
 
                     await LoadAsync();
