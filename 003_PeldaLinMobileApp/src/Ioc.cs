@@ -39,9 +39,9 @@ namespace PeldaLin.MobileApp
 		public static T Resolve<T>() => Container.Resolve<T>();
 		public static T Resolve<T>(object paramerter)
 		{
-			// The instance is registered in the container before resolving, so T can take it as a
+			// The instance is registered under its own type before resolving, so T can take it as a
 			// constructor dependency; it stays registered for later resolutions.
-			Container.UseInstance(paramerter);
+			Container.UseInstance(paramerter.GetType(), paramerter);
 			return Container.Resolve<T>();
 		}
 	}

@@ -74,14 +74,14 @@ namespace DryIoc
         }
 
         /// <summary>
-        /// Registers an existing object under its runtime type, replacing any earlier
+        /// Registers an existing object under the type given, replacing any earlier
         /// registration of that type.
         /// </summary>
-        public void UseInstance(object instance)
+        public void UseInstance(Type serviceType, object instance)
         {
             lock (_registrations)
             {
-                _registrations[instance.GetType()] = new Registration { Reuse = Reuse.Singleton, HasInstance = true, Instance = instance };
+                _registrations[serviceType] = new Registration { Reuse = Reuse.Singleton, HasInstance = true, Instance = instance };
             }
         }
 
