@@ -10,10 +10,11 @@ namespace PeldaLin.MobileApp.Services
 
 		public void Reset()
 		{
-			// Removes only the stored keys; the cached fields keep their old values until they are
-			// set again.
+			// Removes the stored keys and clears the cached fields, so the tokens read as missing.
 			Preferences.Remove(nameof(PrivateToken));
 			Preferences.Remove(nameof(PublicToken));
+			_privateToken = "";
+			_publicToken = "";
 		}
 
 		/// <summary>

@@ -31,11 +31,11 @@ namespace PeldaLin.MobileApp.ViewModels
                 // Device details and the public token go into the mail body so support can
                 // identify the user's account.
                 string body = "";
-                body += "App Version: " + AppInfo.VersionString + "\n\r";
-                body += "Device Platform: " + DeviceInfo.Platform + "\n\r";
-                body += "Device OS: " + DeviceInfo.VersionString + "\n\r";
-                body += "Device Model: " + DeviceInfo.Model + "\n\r";
-                body += "Public Token: " + _settingsService.PublicToken + "\n\r\n\r";
+                body += "App Version: " + AppInfo.VersionString + "\r\n";
+                body += "Device Platform: " + DeviceInfo.Platform + "\r\n";
+                body += "Device OS: " + DeviceInfo.VersionString + "\r\n";
+                body += "Device Model: " + DeviceInfo.Model + "\r\n";
+                body += "Public Token: " + _settingsService.PublicToken + "\r\n\r\n";
 
                 var message = new EmailMessage
                 {
