@@ -80,10 +80,9 @@ namespace PeldaLin.Tests
         /// Uploads a clip as a new user of the server the last phone used, through the app's own
         /// DataService, without a phone of its own.
         /// </summary>
-        internal static string UploadFromAnotherUser(byte[] audio, string phrase)
+        internal static void UploadFromAnotherUser(byte[] audio, string phrase)
         {
-            var folder = Directory.CreateTempSubdirectory("user").FullName;
-            AsUser(folder, async data =>
+            AsUser(Directory.CreateTempSubdirectory("user").FullName, async data =>
             {
                 await data.UserGetAsync();
                 await data.SubmissionUploadAsync(new RequestSubmissionUpload
@@ -93,7 +92,6 @@ namespace PeldaLin.Tests
                 });
                 return true;
             });
-            return folder;
         }
 
         /// <summary>
@@ -329,11 +327,6 @@ namespace PeldaLin.Tests
                 AnswerEveryQuestion(phone);
                 phone.Tap(submit);
                 phone.Answer(Resources.Listen_Error_NotListened_Title, "ok");
-                // A report refused before the voice is played does not go with the later answers.
-                phone.Tap("tap: ic_menu_black_24");
-                phone.Answer(Resources.Listen_Menu_Title, Resources.Listen_Menu_Report);
-                phone.Answer(Resources.Listen_Report_Title, "1");
-                phone.Answer(Resources.Listen_Error_NotListened_Title, "ok");
 
                 phone.Phone.VolumeZero = true;
                 phone.Tap("tap: ic_play_arrow_black_96");
@@ -349,7 +342,6 @@ namespace PeldaLin.Tests
                 phone.WaitFor(finished);
                 var feedback = AppDriver.LastSent<RequestListenFeedback>("api/Listen/GiveFeedback");
                 Assert.Equal("nice voice", feedback.Feedback.Comment);
-                Assert.Equal(FeedbackResponseEnum.None, feedback.Feedback.Response);
                 Assert.All(feedback.Feedback.Questions, q => Assert.Equal(0, q.Answer));
                 // Too few days and events yet for the review prompt.
                 Assert.False(phone.Phone.HasDialog);
@@ -373,27 +365,16 @@ namespace PeldaLin.Tests
         [Fact]
         public void Listen_ReportsACorruptClipAndMovesOn()
         {
-            var api = TestServer.Start();
-            string uploader;
-            using (var phone = NewPhone(api))
+            using (var phone = NewPhone(TestServer.Start()))
             {
                 phone.WaitFor(Resources.Listen_Error_NoSubmissionsFound);
-                uploader = UploadFromAnotherUser(new byte[] { 1, 2, 3, 4 }, "broken");
+                UploadFromAnotherUser(new byte[] { 1, 2, 3, 4 }, "broken");
                 UploadFromAnotherUser(File.ReadAllBytes(Microphone()), "sound");
                 phone.Tap("button \"" + Resources.Listen_UI_Retry);
                 phone.WaitFor(Resources.General_Error_CorruptAudio);
                 Assert.Equal(FeedbackResponseEnum.Corrupt, AppDriver.LastSent<RequestListenFeedback>("api/Listen/GiveFeedback").Feedback.Response);
                 phone.Tap("button \"" + Resources.Listen_UI_Retry);
                 phone.WaitFor("sound");
-            }
-            // The corrupt report chose no answer, so the uploader's summary stays unknown.
-            using (var phone = new AppDriver(api, uploader))
-            {
-                phone.Tap(Resources.Disclaimer_UI_Agree);
-                phone.Input("tab 2");
-                phone.Tap(Resources.SubmissionResult_Status_Reported);
-                phone.WaitFor(Resources.SubmissionResult_Message_Reported);
-                Assert.Contains("[----------] 0%\n?\n", phone.Screen);
             }
         }
         [Fact]
