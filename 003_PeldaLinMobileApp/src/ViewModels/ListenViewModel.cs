@@ -186,12 +186,12 @@ namespace PeldaLin.MobileApp.ViewModels
                     _audioAutoPlay = false;
                 }
             }
-            catch (APIStatusException e) when ((int)e.StatusCode == 426)
+            catch (APIStatusException e) when (e.StatusCode == APIStatusCodeEnum.UpdateApp)
             {
                 // HTTP 426 is treated as the server refusing this app version.
                 nextAction = 1;
             }
-            catch (APIStatusException e) when ((int)e.StatusCode == 204)
+            catch (APIStatusException e) when (e.StatusCode == APIStatusCodeEnum.NoContent)
             {
                 // HTTP 204 here means no recordings are left to rate, shown as a failure message
                 // rather than an error.
@@ -201,7 +201,7 @@ namespace PeldaLin.MobileApp.ViewModels
                 RaisePropertyChanged("LoadingFail_Show");
                 RaisePropertyChanged("LoadingFail_Text");
             }
-            catch (APIStatusException e) when ((int)e.StatusCode == 401)
+            catch (APIStatusException e) when (e.StatusCode == APIStatusCodeEnum.UserNotFound)
             {
                 // HTTP 401 is treated as the account no longer existing.
                 nextAction = 2;
@@ -305,7 +305,7 @@ namespace PeldaLin.MobileApp.ViewModels
                 RaisePropertyChanged("Finished_Show");
                 RaisePropertyChanged("Submitting_Show");
             }
-            catch (APIStatusException e) when ((int)e.StatusCode == 426)
+            catch (APIStatusException e) when (e.StatusCode == APIStatusCodeEnum.UpdateApp)
             {
                 nextAction = 1;
             }

@@ -158,7 +158,7 @@ namespace PeldaLin.MobileApp.ViewModels
 			{
 				_userData = await _dataService.UserGetAsync();
 			}
-			catch (APIStatusException aex) when ((int)aex.StatusCode == 426)
+			catch (APIStatusException aex) when (aex.StatusCode == APIStatusCodeEnum.UpdateApp)
 			{
 				bool openUpdatePage = false;
 				// The alert is shown on the main thread because this method may resume on a
@@ -183,7 +183,7 @@ namespace PeldaLin.MobileApp.ViewModels
 				_userData = null;
 
 			}
-			catch (APIStatusException aex) when ((int)aex.StatusCode == 401)
+			catch (APIStatusException aex) when (aex.StatusCode == APIStatusCodeEnum.UserNotFound)
 			{
 				bool accountReset = false;
 				await MainThread.InvokeOnMainThreadAsync(async delegate
