@@ -15,7 +15,7 @@ namespace PeldaLin.Common.Exceptions
         /// <summary>
         /// Any int other than 200 counts as an error, including undefined values and 204 or 304.
         /// </summary>
-        public static bool IsError(int statusCode) => (APIStatusCodeEnum?)statusCode != APIStatusCodeEnum.Ok;
+        public static bool IsError(int statusCode) => (APIStatusCodeEnum)statusCode != APIStatusCodeEnum.Ok;
 
         /// <summary>
         /// Only three codes have their own text; Ok, NoContent, NoChange and undefined values fall

@@ -17,7 +17,7 @@ namespace PeldaLin.MobileApp.Services
         /// </summary>
         public static bool HasMultiplePhrasesAvailable(CultureInfo culture, SubmissionTypeEnum submissionType)
         {
-          var lookupTxt = Phrases.ResourceManager.GetString($"Phrase_{submissionType.ToString()}_{2}", culture);
+          var lookupTxt = Phrases.ResourceManager.GetString($"Phrase_{submissionType}_2", culture);
           return !string.IsNullOrWhiteSpace(lookupTxt);
         }
 
@@ -31,7 +31,7 @@ namespace PeldaLin.MobileApp.Services
             var phraseList = new List<string>();
             for (int i = 1; i < 10; i++)
             {
-                var lookupTxt = Phrases.ResourceManager.GetString($"Phrase_{submissionType.ToString()}_{i}", culture);
+                var lookupTxt = Phrases.ResourceManager.GetString($"Phrase_{submissionType}_{i}", culture);
                 if (string.IsNullOrWhiteSpace(lookupTxt)) break;
                 phraseList.Add(lookupTxt);
             }

@@ -141,12 +141,12 @@ namespace PeldaLin.MobileApp.Services
 
         public static string GetText(QuestionEnum question)
         {
-          return Questions.ResourceManager.GetString($"{question.ToString()}_Text");
+          return Questions.ResourceManager.GetString($"{question}_Text");
         }
 
         public static string GetHelpText(QuestionEnum question)
         {
-          return Questions.ResourceManager.GetString($"{question.ToString()}_TextHelp");
+          return Questions.ResourceManager.GetString($"{question}_TextHelp");
         }
 
         /// <summary>
@@ -157,7 +157,7 @@ namespace PeldaLin.MobileApp.Services
             var retVal = new List<string>();
             for(int i = 1; i <= 10; i++)
             {
-                var answer = Questions.ResourceManager.GetString($"{question.ToString()}_Q{i}");
+                var answer = Questions.ResourceManager.GetString($"{question}_Q{i}");
                 if (string.IsNullOrEmpty(answer)) break;
                 retVal.Add(answer);
             }

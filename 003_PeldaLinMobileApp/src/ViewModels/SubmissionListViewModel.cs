@@ -176,8 +176,7 @@ namespace PeldaLin.MobileApp.ViewModels
 				// with the update message.
 				if (openUpdatePage)
 				{
-					var s = Ioc.Resolve<IReviewService>();
-					s.OpenUpdatePage();
+					Ioc.Resolve<IReviewService>().OpenUpdatePage();
 				}
 				errorMessage = Resources.General_Error_AppUpdateRequired;
 				_userData = null;

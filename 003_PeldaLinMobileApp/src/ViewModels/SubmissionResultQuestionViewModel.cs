@@ -59,7 +59,7 @@ namespace PeldaLin.MobileApp.ViewModels
                                         && m.Questions.FirstOrDefault(n => n.Question == _question).Answer == answer.Index);
 
                     // Example: 3 matching answers out of 4 non-report responses gives 0.75.
-                    answer.Value = (double)answerValueCount / (double)answerCount;
+                    answer.Value = (double)answerValueCount / answerCount;
                     // The >= comparison lets a later answer win a tie, so the summary shows the
                     // last of the most chosen answers. An answer nobody chose leaves it at "?".
                     if (answerValueCount > 0 && answerValueCount >= currentMax)

@@ -174,8 +174,7 @@ namespace PeldaLin.MobileApp.Views
 
 			var questionsLayout = new StackLayout { Spacing = 0 };
 			questionsLayout.SetBinding(BindableLayout.ItemsSourceProperty, "Data_Questions");
-			var questionTemplate = CreateQuestionTemplate();
-			BindableLayout.SetItemTemplate(questionsLayout, questionTemplate);
+			BindableLayout.SetItemTemplate(questionsLayout, CreateQuestionTemplate());
 			questionsSection.Children.Add(questionsLayout);
 
 			var commentLayout = new StackLayout();
