@@ -37,11 +37,11 @@ namespace PeldaLin.MobileApp
 
 		public static object Resolve(Type type) => Container.Resolve(type);
 		public static T Resolve<T>() => Container.Resolve<T>();
-		public static T Resolve<T>(object paramerter)
+		public static T Resolve<T>(object parameter)
 		{
 			// The instance is registered under its own type before resolving, so T can take it as a
 			// constructor dependency; it stays registered for later resolutions.
-			Container.UseInstance(paramerter.GetType(), paramerter);
+			Container.UseInstance(parameter.GetType(), parameter);
 			return Container.Resolve<T>();
 		}
 	}

@@ -220,7 +220,7 @@ namespace PeldaLin.MobileApp.ViewModels
                     break;
                 #endregion
 
-                #region Diclaimer
+                #region Disclaimer
                 case StateEnum.Disclaimer:
                     _state = StateEnum.Submitting;
 
