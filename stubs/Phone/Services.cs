@@ -1,4 +1,4 @@
-// Stands in for the services the Android head (001) registers with DependencyService: the phone's
+// Stands in for the services the Android head (PeldaLin.MobileApp.Droid) registers with DependencyService: the phone's
 // microphone, speaker and codec (IAudioManager), analytics and ads. They print what they do.
 using System;
 using System.IO;

@@ -1,4 +1,4 @@
-// Stands in for the Android head (001) and the Xamarin.Forms renderers: it sets up the platform and the
+// Stands in for the Android head (PeldaLin.MobileApp.Droid) and the Xamarin.Forms renderers: it sets up the platform and the
 // services the head registered, creates the app, and shows its pages as text that a finger drives by number.
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Stands in for the app's server, which is not part of this code: a small in-memory replacement
-// written from DataService's calls (003_PeldaLinMobileApp/src/Services/DataService.cs) and the
+// written from DataService's calls (PeldaLin.MobileApp/Services/DataService.cs) and the
 // request and data classes in PeldaLin.Common.
 //   dotnet run --project stubs/Server [--urls http://127.0.0.1:5080] [--min-version 1.2]
 // Requests come in as BSON, as DataService writes them; answers go out as Newtonsoft JSON.
